@@ -1,0 +1,4 @@
+namespace CyvaRex.Core.Protocol;
+
+/// <summary>Canceling a pending approval.</summary>
+public sealed record CancelSessionMessage(string SessionId) : SignalingMessage;
