@@ -7,6 +7,13 @@ public sealed class InvalidSessionTransitionException : InvalidOperationExceptio
 {
     public SessionState From { get; }
     public SessionState To { get; }
+
+    public InvalidSessionTransitionException(SessionState from, SessionState to)
+        : base($"Transição de sessão inválida: {from} → {to}.")
+    {
+        From = from;
+        To = to;
+    }
 }
 
 /// <summary>Registro de uma mudança de estado.</summary>
@@ -29,11 +36,11 @@ public sealed class SessionStateMachine
     private static readonly FrozenDictionary<SessionState, SessionState[]> Allowed =
         new Dictionary<SessionState, SessionState[]>
         {
-            [SessionState.Disconnected] = [SessionState.Requesting],
+            [SessionState.Disconnected] = [SessionState.Requesting, SessionState.Authenticating],
             [SessionState.Requesting] = [SessionState.AwaitingAuthorization, SessionState.Authenticating,
                 SessionState.Closing, SessionState.Failed],
-            [SessionState.AwaitingAuthorization] = [SessionState.Authenticating, SessionState.Closing,
-                SessionState.Failed],
+            [SessionState.AwaitingAuthorization] = [SessionState.Authenticating, SessionState.Establishing,
+                SessionState.Closing, SessionState.Closed, SessionState.Failed],
             [SessionState.Authenticating] = [SessionState.Establishing, SessionState.Closing, SessionState.Failed],
             [SessionState.Establishing] = [SessionState.Connected, SessionState.Closing, SessionState.Failed],
             [SessionState.Connected] = [SessionState.Reconnecting, SessionState.Closing, SessionState.Failed],
@@ -121,7 +128,7 @@ public sealed class SessionStateMachine
     public static bool IsAllowed(SessionState from, SessionState to)
     {
         // A state missing from the table counts as having no allowed targets. A linear scan is
-        // enough because no state has more than four targets.
+        // enough because no state has more than five targets.
         return Allowed.TryGetValue(from, out var targets) && Array.IndexOf(targets, to) >= 0;
     }
 }
