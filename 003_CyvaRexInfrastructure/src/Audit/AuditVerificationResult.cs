@@ -6,6 +6,6 @@ namespace CyvaRex.Infrastructure.Audit;
 public sealed record AuditVerificationResult(
     bool IsValid,
     int EntryCount,
-    string File,
+    string? File,
     int? FirstInvalidLine,
     string Message);

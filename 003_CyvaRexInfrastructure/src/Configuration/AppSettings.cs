@@ -3,10 +3,14 @@ namespace CyvaRex.Infrastructure.Configuration;
 /// <summary>Política de exibição do ponteiro do controlador.</summary>
 public enum RemotePointerMode
 {
-    /// <summary>Exibe a localização do ponteiro remoto.</summary>
-    Auto,
+    /// <summary>Exibe o cursor remoto e envia o ponteiro do apresentador.</summary>
+    Both,
+    /// <summary>Exibe só o cursor remoto.</summary>
+    RemoteOnly,
+    /// <summary>Envia só o ponteiro do apresentador.</summary>
+    OwnOnly,
     /// <summary>Sem indicador visual.</summary>
-    Hidden,
+    None,
 }
 
 /// <summary>
@@ -32,7 +36,7 @@ public sealed record AppSettings
     public int MaxFileTransferMegabytes { get; init; } = 2048;
     public int AuditRetentionMonths { get; init; } = 12;
     public bool StartWithWindows { get; init; } = true;
-    public RemotePointerMode RemotePointerMode { get; init; } = RemotePointerMode.Auto;
+    public RemotePointerMode RemotePointerMode { get; init; } = RemotePointerMode.Both;
     public IReadOnlyList<RecentConnection> RecentConnections { get; init; } = [];
 
     /// <summary>

@@ -3,6 +3,9 @@ using System.Text.Json.Serialization;
 
 namespace CyvaRex.Infrastructure.Update;
 
+/// <summary>Manifesto publicado da versão mais nova: instalador, seu SHA-256 e a assinatura de <see cref="UpdateSignature"/>.</summary>
+public sealed record UpdateManifest(string Version, string Url, string Sha256, string Signature);
+
 [JsonSerializable(typeof(UpdateManifest))]
 [JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
 internal sealed partial class UpdateJsonContext : JsonSerializerContext;
