@@ -10,7 +10,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyvaRex.Capture.Decode;
+using CyvaRex.Capture.Encoding;
 using CyvaRex.Client.Sessions.Input;
 using CyvaRex.Core.Permissions;
 using CyvaRex.Core.Sessions;

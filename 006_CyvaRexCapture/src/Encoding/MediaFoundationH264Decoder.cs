@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using SharpGen.Runtime;
 using Vortice.MediaFoundation;
 
 namespace CyvaRex.Capture.Encoding;
