@@ -42,6 +42,12 @@ public enum PeerMessageType : byte
     KeyInput = 51,
     /// <summary>Solta qualquer botão/tecla que o controlador deixou apertado — trava de segurança.</summary>
     ReleaseAllInput = 52,
+    /// <summary>Posição do ponteiro de quem assiste, mostrada no host mesmo sem controle.</summary>
+    InputPointer = 53,
+    /// <summary>Ação do sistema pedida ao host (int32 <c>RemoteSpecialAction</c>).</summary>
+    SpecialCommand = 54,
+    /// <summary>Host avisa que a entrada remota está bloqueada (int32 <c>RemoteInputBlock</c>).</summary>
+    InputBlock = 55,
 
     // Arquivos
     FileOffer = 60,
@@ -65,4 +71,10 @@ public enum PeerMessageType : byte
 
     // Área de transferência de texto
     ClipboardText = 70,
+
+    // Acesso não supervisionado
+    /// <summary>Senha do acesso não supervisionado (UTF-8), só na primeira conexão.</summary>
+    UnattendedAuth = 80,
+    /// <summary>Resposta do host à senha (int32 <c>UnattendedAuthResult</c>).</summary>
+    UnattendedAuthResult = 81,
 }
