@@ -1,7 +1,5 @@
-using System.Diagnostics;
-using CyvaRex.Capture;
-using CyvaRex.Capture.Encoding;
-using CyvaRex.Client.Sessions.Input;
+using CyvaRex.Capture.Encode;
+using CyvaRex.Core.Permissions;
 using CyvaRex.Core.Protocol;
 using CyvaRex.Core.Sessions;
 using CyvaRex.Infrastructure.Audit;
@@ -9,11 +7,12 @@ using CyvaRex.Security.Identity;
 using CyvaRex.Transport;
 using Microsoft.Extensions.Logging;
 
-namespace CyvaRex.Client.Sessions;
+namespace CyvaRex.Sharing;
 
 /// <summary>
 /// Host da sessão: captura o monitor, codifica em H.264 e envia para o viewer; recebe os
-/// eventos de mouse, teclado e teclas especiais do viewer e os injeta pelo SendInput.
+/// eventos de mouse, teclado e teclas especiais do viewer e os aplica pela mídia do host
+/// (no próprio processo ou no auxiliar do serviço).
 /// A codificação só prossegue enquanto há menos de <see cref="MaxFramesInFlight"/> frames
 /// enviados e ainda não reconhecidos (controle de contrapressão na linha pela mensagem Ack).
 /// </summary>
@@ -22,53 +21,70 @@ public sealed class HostSession : PeerSession
     /// <summary>Máximo de frames enviados e ainda não reconhecidos antes de descartar frames locais.</summary>
     private const int MaxFramesInFlight = 3;
 
+    /// <summary>Quanto o host espera a senha do acesso não supervisionado antes de recusar.</summary>
+    private static readonly TimeSpan UnattendedPasswordTimeout = TimeSpan.FromSeconds(15);
+
     private readonly object _gate = new();
-    private readonly RemoteInputController _input;
-    private CaptureSession? _capture;
-    private H264EncodePipeline? _pipeline;
+    private readonly IHostMedia _media;
+    private readonly SessionAuthorizedMessage _authorization;
+    private readonly Func<SessionAuthorizedMessage, string, Task<UnattendedAuthResult>>? _verifyUnattended;
+    private readonly TaskCompletionSource<string> _unattendedPassword = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private bool _unattendedAccepted;
     private long _sentSequence;
     private long _ackedSequence;
     private int _monitorIndex = -1;
     private int _bitrateKbps = 4000;
-    private Timer? _watchdog;
-    private int _lastShapeSent = -1;
-    private bool _usingHardware;
 
     public HostSession(
-        SessionCoordinator coordinator,
+        ISessionSignaling signaling,
         SessionAuthorizedMessage authorization,
         SessionStateMachine state,
         DeviceIdentity identity,
         AuditRecorder audit,
         ILogger<HostSession> logger,
-        long maxFileBytes)
-        : base(coordinator, authorization, state, identity, audit, logger, maxFileBytes)
+        long maxFileBytes,
+        Func<SessionPermissionSet, IHostMedia> mediaFactory,
+        Func<SessionAuthorizedMessage, string, Task<UnattendedAuthResult>>? verifyUnattended = null)
+        : base(signaling, authorization, state, identity, audit, logger, maxFileBytes)
     {
-        _input = new RemoteInputController(new WindowsInputInjector(), Permissions);
+        _authorization = authorization;
+        _verifyUnattended = verifyUnattended;
+        _media = mediaFactory(Permissions);
+        _media.FrameEncoded += OnFrameEncoded;
+        _media.CursorChanged += OnCursorChanged;
+        _media.InputBlockChanged += block => _ = SendAsync(PeerMessageType.InputBlock, PeerMessages.EncodeInt32(block));
+        _media.Failed += reason => _ = FailAsync("O codificador de vídeo falhou", new InvalidOperationException(reason));
     }
 
+    /// <summary>O ponteiro do apresentador (viewer) sobre a tela deste computador.</summary>
+    public event EventHandler<(int X, int Y, bool Visible)>? PresenterPointerChanged;
+
     /// <summary>Indica se o viewer tem permissão de controle remoto.</summary>
-    public bool CanControl => Permissions.IsGranted(Core.Permissions.SessionPermissions.Control);
+    public bool CanControl => Permissions.IsGranted(SessionPermissions.ControlInput);
 
     /// <summary>Nome do codificador H.264 em uso (hardware ou software).</summary>
-    public string? EncoderName { get; private set; }
+    public string? EncoderName => _media.EncoderName;
 
     /// <summary>Mensagem do estado da captura (ex.: detecção de tela protegida).</summary>
-    public string? CaptureStatus => _capture?.StatusMessage;
+    public string? CaptureStatus => _media.StatusMessage;
 
     protected override async Task OnConnectedAsync(bool resumed)
     {
-        // Without visualization permission, neither the monitor list nor video is sent.
-        if (!Permissions.IsGranted(Core.Permissions.SessionPermissions.Visualization))
+        // O acesso não supervisionado só mostra a tela depois de a senha do viewer ser aceita.
+        if (IsUnattended && !_unattendedAccepted && !await VerifyUnattendedAsync().ConfigureAwait(false))
         {
-            Logger.LogWarning("Sessão {SessionId} sem permissão de visualização: nada será capturado", SessionId);
             return;
         }
 
-        var monitors = MonitorEnumerator.GetMonitors();
-        await SendAsync(PeerMessageType.Monitors, PeerMessages.EncodeMonitors(monitors
-            .Select((m, i) => new RemoteMonitorInfo(i, m.DeviceName, m.Bounds.Width, m.Bounds.Height, m.IsPrimary))
-            .ToList())).ConfigureAwait(false);
+        // Without visualization permission, neither the monitor list nor video is sent.
+        if (!Permissions.IsGranted(SessionPermissions.ViewScreen))
+        {
+            Logger?.LogWarning("Sessão {SessionId} sem permissão de visualização: nada será capturado", SessionId);
+            return;
+        }
+
+        var monitors = _media.GetMonitors();
+        await SendAsync(PeerMessageType.MonitorList, PeerMessages.EncodeMonitors(monitors)).ConfigureAwait(false);
 
         // A selection that is still valid is kept across a resumed connection. Otherwise the
         // primary monitor is chosen.
@@ -79,18 +95,26 @@ public sealed class HostSession : PeerSession
             _monitorIndex = Math.Max(0, monitors.ToList().FindIndex(m => m.IsPrimary));
         }
 
-        StartCapture(monitors[_monitorIndex]);
+        StartCapture();
     }
 
     protected override void OnDisconnected() => StopCapture();
 
-    protected override void OnStopping() => StopCapture();
+    protected override void OnStopping()
+    {
+        StopCapture();
+        _media.Dispose();
+    }
 
     protected override void OnPeerFrame(PeerFrame frame)
     {
         switch (frame.Type)
         {
-            case PeerMessageType.Ack:
+            case PeerMessageType.UnattendedAuth:
+                _unattendedPassword.TrySetResult(PeerMessages.DecodeText(frame.Payload));
+                break;
+
+            case PeerMessageType.FrameAck:
                 var ack = PeerMessages.DecodeInt64(frame.Payload);
                 // Acknowledgements only move forward, so a repeated or out-of-order Ack never
                 // lowers the count and never lets extra frames through.
@@ -101,42 +125,49 @@ public sealed class HostSession : PeerSession
 
                 break;
 
-            case PeerMessageType.KeyframeRequest:
-                _pipeline?.RequestKeyFrame();
+            case PeerMessageType.KeyFrameRequest:
+                _media.RequestKeyFrame();
                 break;
 
-            case PeerMessageType.SetQuality:
+            case PeerMessageType.QualityRequest:
                 // The viewer's requested bitrate is limited to 250–50000 kbit/s before it reaches
                 // the encoder.
                 _bitrateKbps = Math.Clamp(PeerMessages.DecodeInt32(frame.Payload), 250, 50000);
-                _pipeline?.SetBitrate(_bitrateKbps);
-                Logger.LogInformation("Sessão {SessionId}: qualidade alterada para {Kbps} kbit/s", SessionId, _bitrateKbps);
+                _media.SetBitrate(_bitrateKbps);
+                Logger?.LogInformation("Sessão {SessionId}: qualidade alterada para {Kbps} kbit/s", SessionId, _bitrateKbps);
                 break;
 
             case PeerMessageType.SelectMonitor:
                 var requested = PeerMessages.DecodeInt32(frame.Payload);
-                var monitors = MonitorEnumerator.GetMonitors();
                 // A monitor switch is accepted only for an existing index and only while
-                // streaming. It restarts capture on that monitor.
-                if (requested >= 0 && requested < monitors.Count && State.State == SessionState.Streaming)
+                // connected. It restarts capture on that monitor.
+                if (requested >= 0 && requested < _media.GetMonitors().Count && State.State == SessionState.Connected)
                 {
                     _monitorIndex = requested;
                     StopCapture();
-                    StartCapture(monitors[requested]);
+                    StartCapture();
                 }
 
                 break;
 
-            case PeerMessageType.MouseInput:
-                _input.Apply(PeerMessages.DecodeMouse(frame.Payload));
+            case PeerMessageType.MouseInput when CanControl:
+                _media.Apply(PeerMessages.DecodeMouse(frame.Payload));
                 break;
 
-            case PeerMessageType.KeyInput:
-                _input.Apply(PeerMessages.DecodeKey(frame.Payload));
+            case PeerMessageType.KeyInput when CanControl:
+                _media.Apply(PeerMessages.DecodeKey(frame.Payload));
                 break;
 
-            case PeerMessageType.ReleaseInput:
-                _input.ReleaseAll();
+            case PeerMessageType.ReleaseAllInput:
+                _media.ReleaseAll();
+                break;
+
+            case PeerMessageType.SpecialCommand when CanControl:
+                _media.Perform((RemoteSpecialAction)PeerMessages.DecodeInt32(frame.Payload));
+                break;
+
+            case PeerMessageType.InputPointer:
+                PresenterPointerChanged?.Invoke(this, PeerMessages.DecodePointer(frame.Payload));
                 break;
 
             case PeerMessageType.Ping:
@@ -148,53 +179,54 @@ public sealed class HostSession : PeerSession
         }
     }
 
-    private void StartCapture(CaptureMonitor monitor, bool forceSoftware = false)
+    /// <summary>Espera a senha do viewer, pede a decisão e responde; uma recusa encerra a sessão.</summary>
+    private async Task<bool> VerifyUnattendedAsync()
+    {
+        string? password = null;
+        try
+        {
+            password = await _unattendedPassword.Task.WaitAsync(UnattendedPasswordTimeout).ConfigureAwait(false);
+        }
+        catch (TimeoutException)
+        {
+        }
+
+        var result = password is null ? UnattendedAuthResult.Timeout
+            : _verifyUnattended is null ? UnattendedAuthResult.Disabled
+            : await _verifyUnattended(_authorization, password).ConfigureAwait(false);
+        await SendAsync(PeerMessageType.UnattendedAuthResult, PeerMessages.EncodeInt32((int)result)).ConfigureAwait(false);
+        if (result != UnattendedAuthResult.Accepted)
+        {
+            SetFailureDetail(UnattendedAuthResultText.Describe(result));
+            await EndAsync(SessionEndReason.AuthenticationFailed).ConfigureAwait(false);
+            return false;
+        }
+
+        _unattendedAccepted = true;
+        return true;
+    }
+
+    private void StartCapture()
     {
         lock (_gate)
         {
-            // A start that arrives after the session began ending, or outside Streaming, is
+            // A start that arrives after the session began ending, or outside Connected, is
             // ignored.
-            if (IsEnding || State.State != SessionState.Streaming)
+            if (IsEnding || State.State != SessionState.Connected)
             {
                 return;
             }
 
-            var encoders = H264EncoderCatalog.GetEncoders();
-
-            // Hardware encoder first, skipping the DX12-based ones; software otherwise.
-            var encoder = forceSoftware
-                ? null
-                : encoders.FirstOrDefault(e => e.IsHardware && !e.Name.Contains("DX12", StringComparison.OrdinalIgnoreCase));
-            encoder ??= encoders.FirstOrDefault(e => !e.IsHardware)
-                        ?? throw new NotSupportedException("Nenhum codificador H.264 disponível neste Windows.");
-            _usingHardware = encoder.IsHardware;
-            EncoderName = encoder.Name;
-
-            _capture = new CaptureSession(monitor);
+            // The in-flight count restarts at zero for the new capture. Frames from a stopped
+            // capture may never be acknowledged, and without this reset they would block
+            // encoding forever.
+            Interlocked.Exchange(ref _ackedSequence, Interlocked.Read(ref _sentSequence));
             // Encoding runs only while fewer than three frames are unacknowledged. For example, 10
             // sent and 7 acked is 3 in flight, so encoding pauses until the next Ack.
-            _pipeline = new H264EncodePipeline(_capture.FrameBuffer, encoder, 30, _bitrateKbps)
-            {
-                CanEncode = () => Interlocked.Read(ref _sentSequence) - Interlocked.Read(ref _ackedSequence) < MaxFramesInFlight,
-            };
-            // The in-flight count restarts at zero for the new pipeline. Frames from a stopped
-            // pipeline may never be acknowledged, and without this reset they would block
-            // CanEncode forever.
-            Interlocked.Exchange(ref _ackedSequence, Interlocked.Read(ref _sentSequence));
-            // Resetting to -1 makes the first cursor update after a (re)start always include the
-            // shape.
-            _lastShapeSent = -1;
-            _pipeline.FrameEncoded += OnFrameEncoded;
-            _pipeline.CursorChanged += OnCursorChanged;
-            _capture.Start();
-            _pipeline.Start();
-
-            // Watchdog: detects an encoder failure and falls back to software.
-            _watchdog = new Timer(_ => CheckEncoder(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
-
-            _input.Activate(monitor.Bounds);
-            Logger.LogInformation("Sessão {SessionId}: capturando {Monitor} com {Encoder}",
-                SessionId, monitor.DeviceName, encoder.Name);
+            _media.StartCapture(_monitorIndex, _bitrateKbps,
+                () => Interlocked.Read(ref _sentSequence) - Interlocked.Read(ref _ackedSequence) < MaxFramesInFlight);
+            Logger?.LogInformation("Sessão {SessionId}: capturando o monitor {Monitor} com {Encoder}",
+                SessionId, _monitorIndex, _media.EncoderName);
         }
     }
 
@@ -202,101 +234,40 @@ public sealed class HostSession : PeerSession
     {
         lock (_gate)
         {
-            var stopping = Stopwatch.GetTimestamp();
-            // The watchdog is stopped first so no further encoder check starts while the pipeline
-            // is being torn down.
-            _watchdog?.Dispose();
-            _watchdog = null;
             // Keys and buttons still held by the viewer are released so none stay pressed on the
             // host.
-            var droppedInput = _input.Deactivate();
+            var droppedInput = _media.StopCapture();
             if (droppedInput > 0)
             {
-                Logger.LogInformation("Sessão {SessionId}: {Count} tecla(s)/botão(ões) soltos ao parar", SessionId, droppedInput);
-            }
-
-            _capture?.Dispose();
-            _capture = null;
-            if (_pipeline is not null)
-            {
-                // Handlers are detached before disposal so late frames or cursor events from this
-                // pipeline do not reach the session.
-                _pipeline.FrameEncoded -= OnFrameEncoded;
-                _pipeline.CursorChanged -= OnCursorChanged;
-                _pipeline.Dispose();
-                _pipeline = null;
-                Logger.LogInformation("Sessão {SessionId}: captura e codificação paradas em {Ms:0} ms",
-                    SessionId, Stopwatch.GetElapsedTime(stopping).TotalMilliseconds);
+                Logger?.LogInformation("Sessão {SessionId}: {Count} tecla(s)/botão(ões) soltos ao parar", SessionId, droppedInput);
             }
         }
     }
 
-    private void OnFrameEncoded(EncodedVideo video)
+    private void OnFrameEncoded(EncodedFrame frame)
     {
-        if (IsEnding || State.State != SessionState.Streaming)
+        if (IsEnding || State.State != SessionState.Connected)
         {
             return;
         }
 
         // The sequence is taken before sending and is compared against the viewer's Ack. It
-        // continues from the previous pipeline instead of restarting.
+        // continues from the previous capture instead of restarting.
         var sequence = Interlocked.Increment(ref _sentSequence);
-        // This converts QPC ticks to microseconds. For example, a frequency of 10,000,000 and
-        // 25,000,000 ticks gives 2,500,000 µs.
-        var captureMicros = (long)(video.CaptureQpc * (1_000_000.0 / Stopwatch.Frequency));
         var payload = PeerMessages.EncodeVideo(new VideoFrameMessage(
-            sequence, captureMicros, video.Width, video.Height, video.Frame.IsKeyFrame, video.Frame.Data));
+            sequence, frame.CaptureMicros, frame.Width, frame.Height, frame.IsKeyFrame, frame.Data));
         // This blocks the encoder callback until the frame is handed to the transport, so frames
         // go out in the same order as their sequence numbers.
         SendAsync(PeerMessageType.VideoFrame, payload).GetAwaiter().GetResult();
     }
 
-    private void OnCursorChanged(CursorState cursor)
+    private void OnCursorChanged(CursorUpdateMessage cursor)
     {
-        if (IsEnding || State.State != SessionState.Streaming)
+        if (IsEnding || State.State != SessionState.Connected)
         {
             return;
         }
 
-        CursorShapeData? shapeData = null;
-        var shape = cursor.Shape;
-        // Pixel data is attached only when the shape version changes. Other updates carry just
-        // position, visibility and version.
-        if (shape is not null && cursor.ShapeVersion != _lastShapeSent)
-        {
-            // Copia o formato do cursor antes de enviar.
-            shapeData = new CursorShapeData((int)shape.Type, shape.Width, shape.Height, shape.Pitch,
-                shape.HotSpotX, shape.HotSpotY, shape.Data.ToArray());
-            _lastShapeSent = cursor.ShapeVersion;
-        }
-
-        SendAsync(PeerMessageType.CursorUpdate,
-            PeerMessages.EncodeCursor(new CursorUpdateMessage(cursor.Visible, cursor.X, cursor.Y, cursor.ShapeVersion, shapeData)));
-    }
-
-    private void CheckEncoder()
-    {
-        var error = _pipeline?.GetStatistics().Error;
-        if (error is null || IsEnding)
-        {
-            return;
-        }
-
-        Logger.LogWarning("Sessão {SessionId}: codificador {Encoder} falhou ({Error})", SessionId, EncoderName, error);
-        var monitors = MonitorEnumerator.GetMonitors();
-        // This is read before stopping so the fallback decision uses the encoder that actually
-        // failed. A software encoder failure ends the session instead of retrying.
-        var wasHardware = _usingHardware;
-        StopCapture();
-        // The monitor list may have changed since capture started, so the stored index is checked
-        // again before reuse.
-        if (wasHardware && _monitorIndex < monitors.Count)
-        {
-            StartCapture(monitors[_monitorIndex], forceSoftware: true);
-        }
-        else
-        {
-            FailAsync($"O codificador de vídeo falhou ({EncoderName})", new InvalidOperationException(error));
-        }
+        _ = SendAsync(PeerMessageType.CursorUpdate, PeerMessages.EncodeCursor(cursor));
     }
 }

@@ -13,6 +13,6 @@ public interface ISessionSignaling
     RemoteCertificateValidationCallback CertificatePolicy { get; }
 
     Task NotifyEndedAsync(string sessionId, SessionEndReason reason);
-    Task<SessionAuthorizedMessage> RejoinAsync(string sessionId, TimeSpan timeout);
+    Task<SessionAuthorizedMessage?> RejoinAsync(string sessionId, TimeSpan timeout);
     void RefreshSignaling();
 }

@@ -12,7 +12,7 @@ using CyvaRex.Transport;
 using CyvaRex.Transport.Files;
 using Microsoft.Extensions.Logging;
 
-namespace CyvaRex.Client.Sessions;
+namespace CyvaRex.Sharing;
 
 /// <summary>
 /// Backbone common to the three session types (remote control, chat and file transfer): it carries
@@ -30,7 +30,7 @@ public abstract class PeerSession : IAsyncDisposable
     public static readonly TimeSpan LivenessTimeout = TimeSpan.FromSeconds(6);
 
     private readonly SemaphoreSlim _connectionLock = new(1, 1);
-    private readonly SessionCoordinator _coordinator;
+    private readonly ISessionSignaling _signaling;
     private readonly DeviceIdentity _identity;
     private readonly AuditRecorder _audit;
 
@@ -44,7 +44,7 @@ public abstract class PeerSession : IAsyncDisposable
     private readonly long _createdAt = Stopwatch.GetTimestamp();
 
     protected PeerSession(
-        SessionCoordinator coordinator,
+        ISessionSignaling signaling,
         SessionAuthorizedMessage authorization,
         SessionStateMachine state,
         DeviceIdentity identity,
@@ -53,7 +53,7 @@ public abstract class PeerSession : IAsyncDisposable
         long maxFileBytes)
     {
         ArgumentNullException.ThrowIfNull(authorization);
-        _coordinator = coordinator;
+        _signaling = signaling;
         _authorization = authorization;
         _identity = identity;
         _audit = audit;
@@ -90,6 +90,12 @@ public abstract class PeerSession : IAsyncDisposable
         DeviceId.TryParse(PeerDeviceId, out var id) && id is not null ? id.ToDisplayString() : PeerDeviceId;
 
     public SessionRole Role => _authorization.Role;
+
+    /// <summary>Nome do outro computador informado pelo servidor, ou o ID quando não há nome.</summary>
+    public string PeerName => string.IsNullOrWhiteSpace(_authorization.PeerFriendlyName) ? PeerDisplay : _authorization.PeerFriendlyName;
+
+    /// <summary>Acesso não supervisionado: o viewer envia a senha e o host a confere antes de mostrar a tela.</summary>
+    public bool IsUnattended => _authorization.Unattended;
     public SessionStateMachine State { get; }
     public SessionPermissionSet Permissions { get; }
     public string? TransportDescription { get; private set; }
@@ -109,8 +115,8 @@ public abstract class PeerSession : IAsyncDisposable
 
     public async Task StartAsync()
     {
-        State.TryTransitionTo(SessionState.Negotiating);
-        State.TryTransitionTo(SessionState.Authorized);
+        State.TryTransitionTo(SessionState.Authenticating);
+        State.TryTransitionTo(SessionState.Establishing);
 
         // Establish the connection — the session's own relay and the end-to-end TLS
         // channel that runs over it.
@@ -138,7 +144,7 @@ public abstract class PeerSession : IAsyncDisposable
         // zero for a session that never connected.
         _startedAt = Stopwatch.GetTimestamp();
 
-        await _audit.RecordAsync(AuditEventType.SessionConnected, PeerDeviceId, SessionId,
+        await _audit.RecordAsync(AuditEventType.SessionStarted, PeerDeviceId, SessionId,
             new Dictionary<string, string>
             {
                 ["role"] = Role.ToString(),
@@ -160,6 +166,9 @@ public abstract class PeerSession : IAsyncDisposable
                 : "Não foi possível exibir a imagem", ex).ConfigureAwait(false);
         }
     }
+
+    /// <summary>Guarda o motivo da falha antes do encerramento, para que não seja trocado pelo erro genérico da ligação.</summary>
+    protected void SetFailureDetail(string detail) => FailureDetail = detail;
 
     /// <summary>Ends the session because a local component failed (reason "error").</summary>
     protected Task FailAsync(string what, Exception? ex)
@@ -187,10 +196,10 @@ public abstract class PeerSession : IAsyncDisposable
 
         if (link is not null && !link.IsClosed)
         {
-            await link.TrySendAsync(PeerMessageType.SessionEnd, PeerMessages.EncodeInt32((int)reason)).ConfigureAwait(false);
+            await link.TrySendAsync(PeerMessageType.End, PeerMessages.EncodeInt32((int)reason)).ConfigureAwait(false);
         }
 
-        await _coordinator.NotifyEndedAsync(SessionId, reason).ConfigureAwait(false);
+        await _signaling.NotifyEndedAsync(SessionId, reason).ConfigureAwait(false);
         await FinishAsync(reason).ConfigureAwait(false);
     }
 
@@ -208,7 +217,7 @@ public abstract class PeerSession : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await EndAsync(SessionEndReason.LocalClosed).ConfigureAwait(false);
+        await EndAsync(SessionEndReason.LocalUserEnded).ConfigureAwait(false);
         _connectionLock.Dispose();
         GC.SuppressFinalize(this);
     }
@@ -233,7 +242,7 @@ public abstract class PeerSession : IAsyncDisposable
         {
             _stage = "retransmissão";
             var relay = await RelayStream.ConnectAsync(
-                new Uri(authorization.RelayUrl), authorization.RelayToken, _coordinator.CertificatePolicy,
+                new Uri(authorization.RelayUrl), authorization.RelayToken, _signaling.CertificatePolicy,
                 TimeSpan.FromSeconds(30), CancellationToken.None).ConfigureAwait(false);
 
             SecureChannel channel;
@@ -319,7 +328,7 @@ public abstract class PeerSession : IAsyncDisposable
             SessionId, progress.Outgoing ? "enviado" : "recebido", progress.Size, progress.State);
         // The audit write is fire-and-forget because this handler is synchronous. Only final
         // progress reports reach this point.
-        _ = _audit.RecordAsync(AuditEventType.FileTransferCompleted, PeerDeviceId, SessionId,
+        _ = _audit.RecordAsync(AuditEventType.FileTransferred, PeerDeviceId, SessionId,
             new Dictionary<string, string>
             {
                 ["direction"] = progress.Outgoing ? "sent" : "received",
@@ -334,13 +343,13 @@ public abstract class PeerSession : IAsyncDisposable
     {
         try
         {
-            if (frame.Type == PeerMessageType.SessionEnd)
+            if (frame.Type == PeerMessageType.End)
             {
                 // A payload shorter than four bytes carries no reason and counts as the peer
-                // simply closing. A peer-reported Timeout is mapped to RemoteClosed, so this side
+                // simply closing. A peer-reported Timeout is mapped to RemoteUserEnded, so this side
                 // never records the other side's timeout as its own.
-                var reason = frame.Payload.Length >= 4 ? (SessionEndReason)PeerMessages.DecodeInt32(frame.Payload) : SessionEndReason.RemoteClosed;
-                _ = RemoteEndedAsync(reason == SessionEndReason.Timeout ? SessionEndReason.RemoteClosed : reason);
+                var reason = frame.Payload.Length >= 4 ? (SessionEndReason)PeerMessages.DecodeInt32(frame.Payload) : SessionEndReason.RemoteUserEnded;
+                _ = RemoteEndedAsync(reason == SessionEndReason.Timeout ? SessionEndReason.RemoteUserEnded : reason);
                 return;
             }
 
@@ -401,7 +410,7 @@ public abstract class PeerSession : IAsyncDisposable
             // Each rejoin gets only the time left in the window, so a slow coordinator cannot push
             // the loop past the deadline.
             var remaining = TimeSpan.FromSeconds((double)(deadline - Stopwatch.GetTimestamp()) / Stopwatch.Frequency);
-            var rejoined = await _coordinator.RejoinAsync(SessionId, remaining).ConfigureAwait(false);
+            var rejoined = await _signaling.RejoinAsync(SessionId, remaining).ConfigureAwait(false);
             // EndAsync may have run while RejoinAsync was waiting. Stop here so a session that is
             // ending does not reconnect.
             if (IsEnding)
@@ -435,7 +444,7 @@ public abstract class PeerSession : IAsyncDisposable
             await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
         }
 
-        await EndAsync(SessionEndReason.ReconnectExhausted).ConfigureAwait(false);
+        await EndAsync(SessionEndReason.NetworkLost).ConfigureAwait(false);
     }
 
     private Task StopAsync(SessionEndReason reason)
@@ -449,7 +458,7 @@ public abstract class PeerSession : IAsyncDisposable
         // The cancellation is not awaited, so a slow cancel cannot hold up the end notice or the
         // audit record.
         _ = Files.CancelAllAsync("Sessão encerrada.");
-        State.TryTransitionTo(SessionState.Disconnecting, reason);
+        State.TryTransitionTo(SessionState.Closing, reason);
         return Task.CompletedTask;
     }
 
@@ -461,7 +470,7 @@ public abstract class PeerSession : IAsyncDisposable
 
         // The state machine decides which terminal state applies. If it refuses Ended, the session
         // is marked Failed instead.
-        if (!State.TryTransitionTo(SessionState.Ended, reason))
+        if (!State.TryTransitionTo(SessionState.Closed, reason))
         {
             State.TryTransitionTo(SessionState.Failed, reason);
         }

@@ -39,8 +39,8 @@ public sealed class SessionStateMachine
             [SessionState.Disconnected] = [SessionState.Requesting, SessionState.Authenticating],
             [SessionState.Requesting] = [SessionState.AwaitingAuthorization, SessionState.Authenticating,
                 SessionState.Closing, SessionState.Failed],
-            [SessionState.AwaitingAuthorization] = [SessionState.Authenticating, SessionState.Establishing,
-                SessionState.Closing, SessionState.Closed, SessionState.Failed],
+            [SessionState.AwaitingAuthorization] = [SessionState.Authenticating, SessionState.Closing,
+                SessionState.Closed, SessionState.Failed],
             [SessionState.Authenticating] = [SessionState.Establishing, SessionState.Closing, SessionState.Failed],
             [SessionState.Establishing] = [SessionState.Connected, SessionState.Closing, SessionState.Failed],
             [SessionState.Connected] = [SessionState.Reconnecting, SessionState.Closing, SessionState.Failed],
@@ -128,7 +128,7 @@ public sealed class SessionStateMachine
     public static bool IsAllowed(SessionState from, SessionState to)
     {
         // A state missing from the table counts as having no allowed targets. A linear scan is
-        // enough because no state has more than five targets.
+        // enough because no state has more than four targets.
         return Allowed.TryGetValue(from, out var targets) && Array.IndexOf(targets, to) >= 0;
     }
 }

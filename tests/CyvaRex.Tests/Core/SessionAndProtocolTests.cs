@@ -11,7 +11,7 @@ public class SessionAndProtocolTests
     {
         var machine = new SessionStateMachine();
         foreach (var state in new[] { SessionState.Requesting, SessionState.AwaitingAuthorization,
-                     SessionState.Establishing, SessionState.Connected, SessionState.Reconnecting,
+                     SessionState.Authenticating, SessionState.Establishing, SessionState.Connected, SessionState.Reconnecting,
                      SessionState.Connected })
             machine.TransitionTo(state);
         machine.TransitionTo(SessionState.Closing, SessionEndReason.NetworkLost);
@@ -19,7 +19,7 @@ public class SessionAndProtocolTests
 
         Assert.True(machine.IsTerminal);
         Assert.Equal(SessionEndReason.NetworkLost, machine.EndReason);
-        Assert.Equal(8, machine.History.Count);
+        Assert.Equal(9, machine.History.Count);
     }
 
     [Fact]

@@ -13,25 +13,27 @@ public class PeerLinkTests(StandInServerFixture fixture)
         DeviceIdentity hostIdentity, DeviceIdentity viewerIdentity, DeviceIdentity? viewerPresents = null)
     {
         var (toHost, toViewer) = await fixture.AuthorizeAsync(hostIdentity, viewerIdentity);
-        async Task<SecureChannel> Side(SessionAuthorizedMessage authorization, DeviceIdentity identity)
-        {
-            var relay = await RelayStream.ConnectAsync(new Uri(authorization.RelayUrl), authorization.RelayToken, null,
-                StandInServerFixture.Timeout, CancellationToken.None);
-            using var timeout = new CancellationTokenSource(StandInServerFixture.Timeout);
-            try
-            {
-                return await SecureChannel.EstablishAsync(relay, authorization.Role, identity,
-                    Convert.FromBase64String(authorization.PeerPublicKeySpki), timeout.Token);
-            }
-            catch
-            {
-                await relay.DisposeAsync();
-                throw;
-            }
-        }
-        var host = Side(toHost, hostIdentity);
-        var viewer = Side(toViewer, viewerPresents ?? viewerIdentity);
+        var host = OpenChannelAsync(toHost, hostIdentity);
+        var viewer = OpenChannelAsync(toViewer, viewerPresents ?? viewerIdentity);
         return (await host, await viewer);
+    }
+
+    /// <summary>Um lado de uma autorização: retransmissão e TLS de ponta a ponta.</summary>
+    internal static async Task<SecureChannel> OpenChannelAsync(SessionAuthorizedMessage authorization, DeviceIdentity identity)
+    {
+        var relay = await RelayStream.ConnectAsync(new Uri(authorization.RelayUrl), authorization.RelayToken, null,
+            StandInServerFixture.Timeout, CancellationToken.None);
+        using var timeout = new CancellationTokenSource(StandInServerFixture.Timeout);
+        try
+        {
+            return await SecureChannel.EstablishAsync(relay, authorization.Role, identity,
+                Convert.FromBase64String(authorization.PeerPublicKeySpki), timeout.Token);
+        }
+        catch
+        {
+            await relay.DisposeAsync();
+            throw;
+        }
     }
 
     [Fact]

@@ -1,0 +1,173 @@
+using System.Net.Security;
+using System.Threading.Channels;
+using CyvaRex.Capture;
+using CyvaRex.Capture.Encode;
+using CyvaRex.Core.Permissions;
+using CyvaRex.Core.Protocol;
+using CyvaRex.Core.Sessions;
+using CyvaRex.Infrastructure.Audit;
+using CyvaRex.Security.Identity;
+using CyvaRex.Sharing;
+using CyvaRex.Tests.Transport;
+using CyvaRex.Transport;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace CyvaRex.Tests.Sharing;
+
+/// <summary>
+/// Uma HostSession autorizada pelo servidor substituto, com um PeerLink do outro lado; só a tela é
+/// um dublê (o DXGI não roda aqui).
+/// </summary>
+[Collection(StandInServerCollection.Name)]
+public class HostSessionTests(StandInServerFixture fixture)
+{
+    private static readonly TimeSpan Timeout = StandInServerFixture.Timeout;
+
+    [Fact]
+    public async Task Host_sends_monitors_and_frames_and_pauses_at_three_unacknowledged()
+    {
+        await using var s = await StartAsync(SessionPermissionRules.StandardSupport);
+
+        var monitors = PeerMessages.DecodeMonitors((await s.NextAsync(PeerMessageType.MonitorList)).Payload);
+        Assert.True(Assert.Single(monitors).IsPrimary);
+        var canEncode = await s.Media.Started.Task.WaitAsync(Timeout);
+        for (var i = 1; i <= 3; i++)
+        {
+            Assert.True(canEncode());
+            s.Media.Emit(i);
+        }
+
+        Assert.False(canEncode());
+        for (var i = 1; i <= 3; i++)
+            Assert.Equal(i, PeerMessages.DecodeVideo((await s.NextAsync(PeerMessageType.VideoFrame)).Payload).Sequence);
+        await s.Viewer.SendAsync(PeerMessageType.FrameAck, PeerMessages.EncodeInt64(3));
+        await s.RoundTripAsync();
+        Assert.True(canEncode());
+    }
+
+    [Theory]
+    [InlineData(SessionPermissions.ViewScreen, 0)]
+    [InlineData(SessionPermissionRules.StandardSupport, 2)]
+    public async Task Input_reaches_the_media_only_with_control(SessionPermissions granted, int applied)
+    {
+        await using var s = await StartAsync(granted);
+        await s.Media.Started.Task.WaitAsync(Timeout);
+
+        await s.Viewer.SendAsync(PeerMessageType.MouseInput,
+            PeerMessages.EncodeMouse(new MouseInputMessage(MouseAction.Move, 5, 5, MouseButton.None, 0)));
+        await s.Viewer.SendAsync(PeerMessageType.KeyInput, PeerMessages.EncodeKey(new KeyInputMessage(0x1E, false, true)));
+        await s.RoundTripAsync();
+
+        Assert.Equal(applied, s.Media.Applied);
+    }
+
+    [Theory]
+    [InlineData("errada", UnattendedAuthResult.WrongPassword)]
+    [InlineData("certa", UnattendedAuthResult.Accepted)]
+    public async Task Unattended_session_goes_on_only_after_the_right_password(string password, UnattendedAuthResult expected)
+    {
+        await using var s = await StartAsync(SessionPermissionRules.StandardSupport, unattended: true);
+        var ended = new TaskCompletionSource<SessionEndReason>(TaskCreationOptions.RunContinuationsAsynchronously);
+        s.Host.Ended += (_, reason) => ended.TrySetResult(reason);
+
+        await s.Viewer.SendAsync(PeerMessageType.UnattendedAuth, PeerMessages.EncodeText(password));
+
+        var result = (UnattendedAuthResult)PeerMessages.DecodeInt32((await s.NextAsync(PeerMessageType.UnattendedAuthResult)).Payload);
+        Assert.Equal(expected, result);
+        if (result == UnattendedAuthResult.Accepted)
+        {
+            await s.NextAsync(PeerMessageType.MonitorList);
+        }
+        else
+        {
+            await s.NextAsync(PeerMessageType.End);
+            Assert.Equal(SessionEndReason.AuthenticationFailed, await ended.Task.WaitAsync(Timeout));
+        }
+    }
+
+    private async Task<Harness> StartAsync(SessionPermissions granted, bool unattended = false)
+    {
+        var hostIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
+        var viewerIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
+        var (toHost, toViewer) = await fixture.AuthorizeAsync(hostIdentity, viewerIdentity);
+        var media = new FakeMedia();
+        var audit = new AuditRecorder(new HashChainedAuditLog(Path.Combine(Path.GetTempPath(), "cyvarex-" + Guid.NewGuid()), TimeProvider.System),
+            () => hostIdentity.Id.Value, TimeProvider.System, NullLogger<AuditRecorder>.Instance);
+        var host = new HostSession(new NoSignaling(), toHost with { GrantedPermissions = (int)granted, Unattended = unattended },
+            new SessionStateMachine(), hostIdentity, audit, NullLogger<HostSession>.Instance, 1 << 20, _ => media,
+            (_, password) => Task.FromResult(password == "certa" ? UnattendedAuthResult.Accepted : UnattendedAuthResult.WrongPassword));
+        _ = host.StartAsync();
+        var channel = await PeerLinkTests.OpenChannelAsync(toViewer, viewerIdentity);
+        var viewer = new PeerLink(channel.Stream, null);
+        var received = Channel.CreateUnbounded<PeerFrame>();
+        viewer.FrameReceived += frame => received.Writer.TryWrite(frame);
+        viewer.Start();
+        return new Harness(host, media, viewer, channel, received.Reader);
+    }
+
+    private sealed record Harness(HostSession Host, FakeMedia Media, PeerLink Viewer, SecureChannel Channel,
+        ChannelReader<PeerFrame> Received) : IAsyncDisposable
+    {
+        /// <summary>O próximo frame do tipo pedido; os de outros tipos são pulados.</summary>
+        public async Task<PeerFrame> NextAsync(PeerMessageType type)
+        {
+            using var timeout = new CancellationTokenSource(Timeout);
+            while (true)
+            {
+                var frame = await Received.ReadAsync(timeout.Token);
+                if (frame.Type == type) return frame;
+            }
+        }
+
+        /// <summary>Ping e Pong: tudo o que o viewer enviou antes já foi tratado pelo host.</summary>
+        public async Task RoundTripAsync()
+        {
+            await Viewer.SendAsync(PeerMessageType.Ping, PeerMessages.EncodeInt64(1));
+            await NextAsync(PeerMessageType.Pong);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Host.DisposeAsync();
+            await Viewer.DisposeAsync();
+            await Channel.DisposeAsync();
+        }
+    }
+
+    private sealed class NoSignaling : ISessionSignaling
+    {
+        public RemoteCertificateValidationCallback CertificatePolicy { get; } = (_, _, _, _) => true;
+        public Task NotifyEndedAsync(string sessionId, SessionEndReason reason) => Task.CompletedTask;
+        public Task<SessionAuthorizedMessage?> RejoinAsync(string sessionId, TimeSpan timeout) => Task.FromResult<SessionAuthorizedMessage?>(null);
+        public void RefreshSignaling() { }
+    }
+
+    /// <summary>Dublê da tela: um monitor, frames emitidos pelo teste, entradas contadas.</summary>
+    private sealed class FakeMedia : IHostMedia
+    {
+        public readonly TaskCompletionSource<Func<bool>> Started = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public int Applied;
+
+        public event Action<EncodedFrame>? FrameEncoded;
+        public event Action<CursorUpdateMessage>? CursorChanged { add { } remove { } }
+        public event Action<int>? InputBlockChanged { add { } remove { } }
+        public event Action<string>? Failed { add { } remove { } }
+
+        public string EncoderName => "falso";
+        public string StatusMessage => string.Empty;
+        public PixelRect CaptureBounds => PixelRect.FromSize(1920, 1080);
+
+        public void Emit(int n) => FrameEncoded?.Invoke(new EncodedFrame(n, 1920, 1080, n == 1, [0, 0, 0, 1]));
+
+        public IReadOnlyList<RemoteMonitorInfo> GetMonitors() => [new RemoteMonitorInfo(0, @"\\.\DISPLAY1", 1920, 1080, true)];
+        public void StartCapture(int monitorIndex, int bitrateKbps, Func<bool> canEncode) => Started.TrySetResult(canEncode);
+        public int StopCapture() => 0;
+        public void SetBitrate(int kbps) { }
+        public void RequestKeyFrame() { }
+        public void Apply(MouseInputMessage mouse) => Interlocked.Increment(ref Applied);
+        public void Apply(KeyInputMessage key) => Interlocked.Increment(ref Applied);
+        public int ReleaseAll() => 0;
+        public bool Perform(RemoteSpecialAction action) => true;
+        public void Dispose() { }
+    }
+}
