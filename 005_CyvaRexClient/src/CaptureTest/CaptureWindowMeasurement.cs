@@ -12,4 +12,4 @@ public sealed record CaptureWindowMeasurement(
     string Generator,
     CaptureStatistics Capture,
     DisplayStatistics Display,
-    EncodeStatistics Encode);
+    EncodeStatistics? Encode);
