@@ -82,7 +82,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
                 foreach (var s in _sessions.Values.Where(s => s.IsUnattended))
                 {
                     _logger.LogInformation("Sessão {SessionId} encerrada: acesso não supervisionado desligado neste computador", s.SessionId);
-                    _ = s.EndAsync(SessionEndReason.UnattendedDisabled);
+                    _ = s.EndAsync(SessionEndReason.PermissionRevoked);
                 }
             }
         };
@@ -101,7 +101,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
 
     public DeviceIdentity? Identity => _identity;
 
-    public SignalingState ConnectionState => _signaling?.State ?? SignalingState.Offline;
+    public SignalingState ConnectionState => _signaling?.State ?? SignalingState.Disconnected;
 
     /// <summary>Se há qualquer sessão ou pedido no ar.</summary>
     public bool IsBusy => !_sessions.IsEmpty || !_pendingRequests.IsEmpty;
@@ -109,7 +109,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
     public AgentStatus Status()
     {
         var settings = _settings.Current;
-        return new AgentStatus(_identity?.Id.Value, _identity?.Fingerprint, ConnectionState == SignalingState.Online, _signaling?.LastError, _identity is null,
+        return new AgentStatus(_identity?.Id.Value, _identity?.Fingerprint, ConnectionState == SignalingState.Online, _signaling?.LastError, _identity is null && !_identityStore.Exists,
             settings.AllowElevatedControl, settings.UnattendedEnabled, !string.IsNullOrEmpty(settings.UnattendedPasswordHash), settings.UnattendedTechnicians,
             DiagnosticsService.AppVersion);
     }
@@ -165,7 +165,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
         {
             return new AgentResult(false, "Sessão não encontrada.");
         }
-        await session.EndAsync(SessionEndReason.ByTechnician).ConfigureAwait(false);
+        await session.EndAsync(SessionEndReason.LocalUserEnded).ConfigureAwait(false);
         return new AgentResult(true);
     }
 
@@ -200,7 +200,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
         // _audit is set in ExecuteAsync before the signaling client starts, and requests only
         // arrive through that client.
         await _audit!.RecordAsync(
-            answer.Accept ? AuditEventType.AccessApproved : AuditEventType.AccessDenied,
+            answer.Accept ? AuditEventType.SessionAuthorized : AuditEventType.SessionRefused,
             request.FromDeviceId,
             request.SessionId,
             new Dictionary<string, string> { ["by"] = "console-user", ["granted"] = granted.ToString(), ["requested"] = ((SessionPermissions)request.Permissions).ToString() })
@@ -217,13 +217,40 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
     public Task NotifyEndedAsync(string sessionId, SessionEndReason reason)
         => SendQuietlyAsync(new EndSessionMessage(sessionId, reason));
 
+    /// <summary>
+    /// Pede ao servidor a reabertura de uma sessão cuja conexão caiu; devolve a nova autorização,
+    /// que <see cref="OnMessage"/> entrega, ou null sem conexão ou sem resposta a tempo.
+    /// </summary>
+    public async Task<SessionAuthorizedMessage?> RejoinAsync(string sessionId, TimeSpan timeout)
+    {
+        if (_signaling is not { State: SignalingState.Online } signaling)
+        {
+            return null;
+        }
+        var awaiter = new TaskCompletionSource<SessionAuthorizedMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _awaitingRejoin[sessionId] = awaiter;
+        try
+        {
+            await signaling.RejoinSessionAsync(sessionId, CancellationToken.None).ConfigureAwait(false);
+            return await awaiter.Task.WaitAsync(timeout).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is TimeoutException or InvalidOperationException or WebSocketException)
+        {
+            return null;
+        }
+        finally
+        {
+            _awaitingRejoin.TryRemove(sessionId, out _);
+        }
+    }
+
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
         // Sessions end while the signaling client is still alive. The Ended handler removes
         // entries during this loop, which ConcurrentDictionary enumeration tolerates.
         foreach (var session in _sessions.Values)
         {
-            await session.EndAsync(SessionEndReason.AgentStopped).ConfigureAwait(false);
+            await session.EndAsync(SessionEndReason.ProcessTerminated).ConfigureAwait(false);
         }
         if (_signaling is not null)
         {
@@ -234,7 +261,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        // On this early return no signaling client exists, so ConnectionState stays Offline and
+        // On this early return no signaling client exists, so ConnectionState stays Disconnected and
         // every publish or send does nothing.
         if (!_server.IsSignalingConfigured || !Uri.TryCreate(_server.SignalingUrl, UriKind.Absolute, out var baseUri)
             || (_server.RequireTls && baseUri.Scheme != Uri.UriSchemeHttps))
@@ -323,7 +350,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
     {
         var decision = _unattended.Verify(authorization, password);
         _logger.LogInformation("Sessão {SessionId}: acesso não supervisionado de {Technician} — {Decision}", authorization.SessionId, authorization.TechnicianEmail ?? "?", decision);
-        await _audit!.RecordAsync(decision == UnattendedDecision.Accepted ? AuditEventType.AccessApproved : AuditEventType.AccessDenied,
+        await _audit!.RecordAsync(decision == UnattendedDecision.Accepted ? AuditEventType.SessionAuthorized : AuditEventType.SessionRefused,
             authorization.PeerDeviceId, authorization.SessionId, new Dictionary<string, string>
             {
                 ["mode"] = "unattended", ["technician"] = authorization.TechnicianEmail ?? "?", ["decision"] = decision.ToString(),
@@ -332,9 +359,9 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
         return decision switch
         {
             UnattendedDecision.Accepted => UnattendedAuthResult.Accepted,
-            UnattendedDecision.TechnicianNotAllowed => UnattendedAuthResult.TechnicianForbidden,
+            UnattendedDecision.TechnicianNotAllowed => UnattendedAuthResult.TechnicianNotAllowed,
             UnattendedDecision.LockedOut => UnattendedAuthResult.LockedOut,
-            UnattendedDecision.Disabled => UnattendedAuthResult.UnattendedDisabled,
+            UnattendedDecision.Disabled => UnattendedAuthResult.Disabled,
             _ => UnattendedAuthResult.WrongPassword,
         };
     }
@@ -366,8 +393,8 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
                     awaiter.TrySetResult(session);
                 }
                 break;
-            // Only authorizations for the Agent role open a host session; other roles are ignored.
-            case SessionAuthorizedMessage { Role: SessionRole.Agent } session:
+            // Only authorizations for the Host role open a host session; other roles are ignored.
+            case SessionAuthorizedMessage { Role: SessionRole.Host } session:
                 _ = StartHostSessionAsync(session);
                 break;
             case IncomingSessionMessage request:
@@ -407,10 +434,10 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
 
     private async Task StartHostSessionAsync(SessionAuthorizedMessage authorization)
     {
-        // The session goes through Authorized before Connecting; these steps follow that order.
+        // The session goes through Authenticating before Establishing; these steps follow that order.
         var state = new SessionStateMachine();
-        state.TransitionTo(SessionState.Authorized);
-        state.TransitionTo(SessionState.Connecting);
+        state.TransitionTo(SessionState.Authenticating);
+        state.TransitionTo(SessionState.Establishing);
         PipeHostMedia? media = null;
         var session = new HostSession(this, authorization, state, _identity!, _audit!, _loggerFactory.CreateLogger<HostSession>(), MaxFileBytes,
             permissions =>
@@ -423,7 +450,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
         _sessions[authorization.SessionId] = session;
         session.Ended += (_, reason) =>
         {
-            _sessions.TryRemove(authorization.SessionId, out _);
+            _sessions.TryRemove(authorization.SessionId, out var _);
             Broadcast?.Invoke(new SharedSessionEnded(authorization.SessionId, reason.ToString()));
         };
         session.PresenterPointerChanged += (_, pointer) => Broadcast?.Invoke(new PresenterPointer(authorization.SessionId, pointer.Item1, pointer.Item2, pointer.Item3));
@@ -439,12 +466,12 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
             _logger.LogError(ex, "Sessão {SessionId}: auxiliar indisponível", authorization.SessionId);
             // If the helper fails, the session ends before any approval is audited or announced to
             // the panel.
-            await session.EndAsync(SessionEndReason.ConnectionFailed).ConfigureAwait(false);
+            await session.EndAsync(SessionEndReason.Error).ConfigureAwait(false);
             return;
         }
         // Elevado só quando o auxiliar roda com o token do System.
         var elevated = _helpers.Current?.Token == HelperToken.System;
-        await _audit!.RecordAsync(AuditEventType.AccessApproved, authorization.PeerDeviceId, authorization.SessionId,
+        await _audit!.RecordAsync(AuditEventType.SessionAuthorized, authorization.PeerDeviceId, authorization.SessionId,
             new Dictionary<string, string> { ["by"] = "agent", ["technician"] = authorization.TechnicianName ?? "?", ["elevated"] = elevated ? "true" : "false" })
             .ConfigureAwait(false);
         Broadcast?.Invoke(new SharedSessionStarted(authorization.SessionId, authorization.PeerDeviceId, authorization.TechnicianName, authorization.GrantedPermissions,

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using CyvaRex.Agent.Native;
@@ -94,6 +95,47 @@ public sealed partial class AgentUpdater(
     }
 
     /// <summary>
+    /// Uma consulta: com versão nova anunciada, guarda quando ela apareceu, decide pelo
+    /// <see cref="Decide"/> e, se é para instalar, baixa o instalador conferido e o corre em silêncio.
+    /// </summary>
+    private async Task CheckOnceAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            var manifest = await updates.CheckAsync(cancellationToken).ConfigureAwait(false);
+            if (manifest is null)
+                return;
+
+            var now = time.GetUtcNow();
+            var state = LoadState();
+            // A versão nova começa a contar o tempo de espera a partir de agora.
+            if (state is null || UpdateService.CompareVersions(state.Version, manifest.Version) != 0)
+            {
+                state = new AgentUpdateState(manifest.Version, now);
+                SaveState(state);
+            }
+
+            var decision = Decide(coordinator.IsBusy, users.ConnectedCount, state.FirstSeen, now,
+                TimeSpan.FromDays(options.Value.ServiceUserGraceDays));
+            logger.LogInformation("Versão {Version} anunciada: {Decision}", manifest.Version, decision);
+            if (decision is AgentUpdateDecision.WaitBusy or AgentUpdateDecision.WaitForUser)
+                return;
+
+            SaveState(state with { RelaunchClient = decision == AgentUpdateDecision.InstallAndRelaunch });
+            ClearOldInstallers();
+            var installer = Path.Combine(paths.UpdatesDirectory, $"CyvaRex-Setup-{manifest.Version}.exe");
+            await updates.DownloadAsync(manifest, installer, cancellationToken).ConfigureAwait(false);
+            // O instalador para e substitui este serviço; a conclusão fica para o próximo arranque.
+            Process.Start(new ProcessStartInfo(installer, "/VERYSILENT /NORESTART") { UseShellExecute = false })?.Dispose();
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+        {
+            // Rede, manifesto, assinatura, disco ou instalador: tenta de novo na próxima consulta.
+            logger.LogWarning("Atualização pelo serviço falhou: {Reason}", exception.Message);
+        }
+    }
+
+    /// <summary>
     /// Depois de uma atualização aplicada, apaga o estado e, se foi pedido,
     /// reabre o app na sessão da consola a partir da pasta do serviço.
     /// </summary>
@@ -180,4 +222,13 @@ public sealed partial class AgentUpdater(
             // Deixa o arquivo para a próxima limpeza.
         }
     }
+}
+
+/// <summary>O que o <see cref="AgentUpdater"/> faz com uma versão anunciada.</summary>
+public enum AgentUpdateDecision
+{
+    WaitBusy,
+    Install,
+    WaitForUser,
+    InstallAndRelaunch,
 }

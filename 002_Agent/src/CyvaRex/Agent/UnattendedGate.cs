@@ -79,3 +79,13 @@ public sealed class UnattendedGate(AgentSettingsStore settings, TimeProvider tim
         return UnattendedDecision.WrongPassword;
     }
 }
+
+/// <summary>Resposta do <see cref="UnattendedGate"/> a um pedido de acesso sem ninguém do outro lado.</summary>
+public enum UnattendedDecision
+{
+    Accepted,
+    Disabled,
+    LockedOut,
+    TechnicianNotAllowed,
+    WrongPassword,
+}

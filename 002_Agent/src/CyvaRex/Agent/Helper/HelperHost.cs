@@ -34,7 +34,7 @@ public sealed class HelperHost
     {
         _pipeName = pipeName;
         _logger = logger;
-        // Encoding starts enabled and stays so until a SetEncode message turns it off.
+        // Encoding starts enabled and stays so until a Flow message turns it off.
         _canEncode = true;
     }
 
@@ -47,8 +47,8 @@ public sealed class HelperHost
 
         await using var pipe = new FramedPipe(client, 16 * 1024 * 1024);
         _pipe = pipe;
-        // Hello goes out before any message is read, so the service hears from the helper first.
-        await SendAsync(HelperMessageType.Hello, HelperMessages.EncodeBool(true)).ConfigureAwait(false);
+        // Ready goes out before any message is read, so the service hears from the helper first.
+        await SendAsync(HelperMessageType.Ready, HelperMessages.EncodeBool(true)).ConfigureAwait(false);
         _logger.LogInformation("Auxiliar conectado ao serviço (sessão {Session}, área de trabalho {Desktop})",
             Process.GetCurrentProcess().SessionId, InputDesktop.CurrentInputName() ?? "?");
 
@@ -101,7 +101,7 @@ public sealed class HelperHost
                 var (monitor, fps) = HelperMessages.DecodeStart(payload);
                 try
                 {
-                    // A delegate rather than the current value lets SetEncode pause or resume
+                    // A delegate rather than the current value lets Flow pause or resume
                     // encoding of a capture already running.
                     RequireMedia().StartCapture(monitor, fps, () => _canEncode);
                     SendStatus();
@@ -109,20 +109,20 @@ public sealed class HelperHost
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Falha ao iniciar a captura");
-                    SendAsync(HelperMessageType.MediaFailure, PeerMessages.EncodeText(ex.Message));
+                    SendAsync(HelperMessageType.Failed, PeerMessages.EncodeText(ex.Message));
                 }
                 break;
 
             case HelperMessageType.StopCapture:
                 // Replies with 0 when no Configure has created media yet.
-                SendAsync(HelperMessageType.HeldPressureBytes, PeerMessages.EncodeInt32(_media?.StopCapture() ?? 0));
+                SendAsync(HelperMessageType.Released, PeerMessages.EncodeInt32(_media?.StopCapture() ?? 0));
                 break;
 
             case HelperMessageType.SetBitrate:
                 _media?.SetBitrate(PeerMessages.DecodeInt32(payload));
                 break;
 
-            case HelperMessageType.RequestKeyFrame:
+            case HelperMessageType.KeyFrame:
                 _media?.RequestKeyFrame();
                 break;
 
@@ -134,16 +134,16 @@ public sealed class HelperHost
                 _media?.Apply(PeerMessages.DecodeKey(payload));
                 break;
 
-            case HelperMessageType.ReleaseInput:
-                SendAsync(HelperMessageType.HeldPressureBytes,
+            case HelperMessageType.ReleaseAll:
+                SendAsync(HelperMessageType.Released,
                     PeerMessages.EncodeInt32(_media?.ReleaseAll() ?? 0));
                 break;
 
-            case HelperMessageType.Special:
+            case HelperMessageType.LockWorkstation:
                 _media?.Perform(RemoteSpecialAction.LockWorkstation);
                 break;
 
-            case HelperMessageType.SetEncode:
+            case HelperMessageType.Flow:
                 _canEncode = HelperMessages.DecodeBool(payload);
                 break;
         }
@@ -160,7 +160,7 @@ public sealed class HelperHost
         media.FrameEncoded += f => SendAsync(HelperMessageType.Frame, HelperMessages.EncodeFrame(f)).GetAwaiter().GetResult();
         media.CursorChanged += c => SendAsync(HelperMessageType.Cursor, PeerMessages.EncodeCursor(c));
         media.InputBlockChanged += b => SendAsync(HelperMessageType.InputBlock, PeerMessages.EncodeInt32(b));
-        media.Failed += reason => SendAsync(HelperMessageType.MediaFailure, PeerMessages.EncodeText(reason));
+        media.Failed += reason => SendAsync(HelperMessageType.Failed, PeerMessages.EncodeText(reason));
         return media;
     }
 
