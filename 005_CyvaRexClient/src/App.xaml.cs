@@ -255,10 +255,10 @@ public partial class App : Application
                 _host.Services.GetRequiredService<SessionCoordinator>()
                     .DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(3));
 
-                // AppStopped is recorded before the host stops, while its services are still
+                // ApplicationStopped is recorded before the host stops, while its services are still
                 // usable.
                 _host.Services.GetRequiredService<AuditRecorder>()
-                    .RecordAsync(Core.Audit.AuditEventType.AppStopped)
+                    .RecordAsync(Core.Audit.AuditEventType.ApplicationStopped)
                     .Wait(TimeSpan.FromSeconds(2));
 
                 _host.StopAsync(TimeSpan.FromSeconds(3)).GetAwaiter().GetResult();
@@ -394,14 +394,14 @@ public partial class App : Application
 
         // Not awaited. A failure surfaces as an unobserved task exception, which the global
         // handler logs.
-        audit.RecordAsync(Core.Audit.AuditEventType.AppStarted);
+        audit.RecordAsync(Core.Audit.AuditEventType.ApplicationStarted);
 
         // Any other origin records nothing extra.
         if (device.Origin == Security.Identity.DeviceIdentityOrigin.Generated)
         {
             audit.RecordAsync(
                 Core.Audit.AuditEventType.DeviceIdentityCreated,
-                metadata: new Dictionary<string, string>
+                details: new Dictionary<string, string>
                 {
                     ["fingerprint"] = device.Identity.Fingerprint,
                 });
@@ -411,8 +411,8 @@ public partial class App : Application
             logger.LogWarning("Identidade do dispositivo recriada: {Detail}", device.OriginDetail);
 
             audit.RecordAsync(
-                Core.Audit.AuditEventType.DeviceIdentityRecreated,
-                metadata: new Dictionary<string, string>
+                Core.Audit.AuditEventType.DeviceIdentityRegenerated,
+                details: new Dictionary<string, string>
                 {
                     ["fingerprint"] = device.Identity.Fingerprint,
                 });

@@ -4,8 +4,8 @@ public sealed record class MouseInputMessage(
     MouseAction Action,
     int X,
     int Y,
-    MouseButton Button,
-    int WheelDelta);
+    MouseButton Button = MouseButton.None,
+    int WheelDelta = 0);
 
 /// <summary>
 /// Down tells press from release, so each keystroke needs two messages.

@@ -91,7 +91,7 @@ public sealed partial class AccessCodeService : ObservableObject, IDisposable
         Tick();
         _logger.LogInformation("Código temporário renovado ({Reason}); expira em {ExpiresAt:O}", reason, Current!.ExpiresAt);
         // The audit write is not awaited, so renewal does not wait on it.
-        _ = _audit.RecordAsync(AuditEventType.CredentialRotated, null, null, new Dictionary<string, string?>
+        _ = _audit.RecordAsync(AuditEventType.AccessCodeIssued, null, null, new Dictionary<string, string?>
         {
             ["reason"] = reason,
             ["expiresAt"] = Current.ExpiresAt.ToString("O", CultureInfo.InvariantCulture),
@@ -144,7 +144,7 @@ public sealed partial class AccessCodeService : ObservableObject, IDisposable
             {
                 Current = null;
                 Tick();
-                _ = _audit.RecordAsync(AuditEventType.CredentialRevoked, null, null,
+                _ = _audit.RecordAsync(AuditEventType.AccessCodeRevoked, null, null,
                     new Dictionary<string, string?> { ["reason"] = "disabled-in-settings" });
                 return;
             }

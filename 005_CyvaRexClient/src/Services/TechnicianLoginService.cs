@@ -62,13 +62,13 @@ public sealed partial class TechnicianLoginService : ObservableObject, IDisposab
         {
             // This fires on every reconnect while a login is stored. It is fire-and-forget;
             // ExchangeAsync turns timeouts and send failures into null instead of throwing.
-            if (state == SignalingState.Connected && _stored is not null)
+            if (state == SignalingState.Online && _stored is not null)
             {
                 _ = ResumeAsync(_stored.Token);
             }
-            else if (state != SignalingState.Connected)
+            else if (state != SignalingState.Online)
             {
-                // Only the flag drops on disconnect. _stored is kept so the next Connected event
+                // Only the flag drops on disconnect. _stored is kept so the next Online event
                 // can resume the session.
                 _dispatcher.InvokeAsync(() => IsLoggedIn = false);
             }
@@ -116,7 +116,7 @@ public sealed partial class TechnicianLoginService : ObservableObject, IDisposab
     /// <summary>Cria a conta de técnico.</summary>
     public async Task<string?> SignupAsync(string displayName, string email, string password)
     {
-        if (_coordinator.ConnectionState != SignalingState.Connected)
+        if (_coordinator.ConnectionState != SignalingState.Online)
         {
             return "Sem conexão com o servidor ÁgilDesk" +
                 (_coordinator.ConnectionError is { } why ? $": {why}" : ".");
@@ -155,7 +155,7 @@ public sealed partial class TechnicianLoginService : ObservableObject, IDisposab
     /// </summary>
     public async Task<string?> ConfirmSignupAsync(string email, string code)
     {
-        if (_coordinator.ConnectionState != SignalingState.Connected)
+        if (_coordinator.ConnectionState != SignalingState.Online)
         {
             return "Sem conexão com o servidor ÁgilDesk" +
                 (_coordinator.ConnectionError is { } why ? $": {why}" : ".");
@@ -189,7 +189,7 @@ public sealed partial class TechnicianLoginService : ObservableObject, IDisposab
         {
             return "Informe o e-mail e a senha da sua conta de técnico.";
         }
-        if (_coordinator.ConnectionState != SignalingState.Connected)
+        if (_coordinator.ConnectionState != SignalingState.Online)
         {
             return "Sem conexão com o servidor ÁgilDesk" +
                 (_coordinator.ConnectionError is { } why ? $": {why}" : ".");
@@ -217,7 +217,7 @@ public sealed partial class TechnicianLoginService : ObservableObject, IDisposab
         try
         {
             // Local logout happens even when the server can't be told.
-            if (_coordinator.ConnectionState == SignalingState.Connected)
+            if (_coordinator.ConnectionState == SignalingState.Online)
             {
                 await _coordinator.SendAsync(new LogoutMessage()).ConfigureAwait(true);
             }
@@ -240,7 +240,7 @@ public sealed partial class TechnicianLoginService : ObservableObject, IDisposab
             // With no reply, the stored token stays and is retried on the next reconnect.
             return;
         }
-        // A rate-limited refusal keeps the stored token, so the next Connected event tries again.
+        // A rate-limited refusal keeps the stored token, so the next Online event tries again.
         // Any other refusal forgets the session and shows the reason.
         if (result.Success)
         {

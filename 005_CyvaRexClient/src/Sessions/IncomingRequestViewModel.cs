@@ -42,8 +42,8 @@ public sealed partial class IncomingRequestViewModel : ObservableObject
     /// <summary>Subconjunto real do QSV0 em 9A — só o que a sessão honra.</summary>
     private const SessionPermissions SupportedNow =
         SessionPermissions.ViewScreen
-        | SessionPermissions.ControlMouse
-        | SessionPermissions.ControlKeyboard;
+        | SessionPermissions.ControlInput
+        | SessionPermissions.FileTransfer;
 
     private readonly DispatcherTimer _timer;
     private readonly Func<bool, SessionPermissions, Task> _respond;

@@ -21,17 +21,6 @@ using CyvaRex.Transport;
 namespace CyvaRex.Client.Sessions;
 
 /// <summary>
-/// Ponto de qualidade exibido na janela da sessão: rótulo e taxa de bits em kbit/s.
-/// </summary>
-public sealed record QualityOption(string Label, int Kbps);
-
-/// <summary>
-/// Opção de modo de ponteiro da janela da sessão (ADM-CORE-013). A ordem segue
-/// <see cref="RemotePointerMode"/>.
-/// </summary>
-public sealed record PointerOption(RemotePointerMode Mode, string Label);
-
-/// <summary>
 /// Estado da janela da sessão remota no PC viewer (US-IN-026): quadro mais recente do host,
 /// controle, atalhos, transferência de arquivos, qualidade, monitores, estatísticas e estado
 /// visível. A imagem remota é um <see cref="WriteableBitmap"/> reaproveitado enquanto o
@@ -360,21 +349,21 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
     [RelayCommand]
     private Task EndAsync()
     {
-        return _session.EndAsync(SessionEndReason.SessionEnded);
+        return _session.EndAsync(SessionEndReason.LocalUserEnded);
     }
 
     /// <summary>Encerramento ao fechar a própria janela: para as estatísticas e encerra a sessão.</summary>
     public Task OnWindowClosingAsync()
     {
         _statsTimer.Stop();
-        return _session.EndAsync(SessionEndReason.SessionEnded);
+        return _session.EndAsync(SessionEndReason.LocalUserEnded);
     }
 
     private void RefreshControl()
     {
         ControlGranted = _session.ControlGranted;
         ControlStatus = !_session.ControlGranted
-            ? (_session.Permissions.Requested.HasFlag(SessionPermissions.RemoteControl)
+            ? (_session.Permissions.Requested.HasFlag(SessionPermissions.ControlInput)
                 ? "Controle não autorizado pelo usuário remoto — só visualização"
                 : "Só visualização")
             : (_session.ControlEnabled ? "Controlando mouse e teclado" : "Controle pausado por você");
@@ -492,7 +481,7 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
         // uses the shared display text.
         StateText = change.To switch
         {
-            SessionState.Paused => "Conectado",
+            SessionState.Connected => "Conectado",
             SessionState.Reconnecting => "Conexão perdida — tentando retomar…",
             _ => SessionStateText.ToDisplay(change.To),
         };

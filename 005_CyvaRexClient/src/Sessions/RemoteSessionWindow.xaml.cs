@@ -20,6 +20,8 @@ public partial class RemoteSessionWindow : Window
         InitializeComponent();
         _viewModel = viewModel;
         DataContext = viewModel;
+        // The view model asks to close once the ended session has shown its message.
+        viewModel.CloseRequested += (_, _) => Close();
 
         // Mouse input is captured on both image surfaces through the view only;
         // the ViewModel never sees the control.
@@ -29,6 +31,7 @@ public partial class RemoteSessionWindow : Window
             surface.PreviewMouseDown += OnMouseDown;
             surface.PreviewMouseUp += OnMouseUp;
             surface.PreviewMouseWheel += OnMouseWheel;
+            surface.MouseLeave += (_, _) => _viewModel.SendPresenterPointer(0, 0, visible: false);
         }
 
         // Keyboard input flows two ways: WPF key events while the window is active,
@@ -87,11 +90,13 @@ public partial class RemoteSessionWindow : Window
     {
         // Duplicate positions are dropped, so sub-pixel jitter at low scale sends no repeated Move
         // messages.
-        if (!_viewModel.CanSendInput || !TryMap((Image)sender, e, out var x, out var y) ||
-            (x, y) == _lastMouse)
+        if (!TryMap((Image)sender, e, out var x, out var y) || (x, y) == _lastMouse)
             return;
         _lastMouse = (x, y);
-        _viewModel.SendMouse(new MouseInputMessage(MouseAction.Move, x, y));
+        // The presenter's pointer goes without the control permission; the move itself needs it.
+        _viewModel.SendPresenterPointer(x, y, visible: true);
+        if (_viewModel.CanSendInput)
+            _viewModel.SendMouse(new MouseInputMessage(MouseAction.Move, x, y));
     }
 
     private void OnMouseDown(object sender, MouseButtonEventArgs e)
@@ -147,8 +152,8 @@ public partial class RemoteSessionWindow : Window
         System.Windows.Input.MouseButton.Left => MouseButton.Left,
         System.Windows.Input.MouseButton.Right => MouseButton.Right,
         System.Windows.Input.MouseButton.Middle => MouseButton.Middle,
-        System.Windows.Input.MouseButton.XButton1 => MouseButton.XButton1,
-        System.Windows.Input.MouseButton.XButton2 => MouseButton.XButton2,
+        System.Windows.Input.MouseButton.XButton1 => MouseButton.X1,
+        System.Windows.Input.MouseButton.XButton2 => MouseButton.X2,
         _ => MouseButton.None,
     };
 }

@@ -107,7 +107,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
     private async Task HandOverIdentityAsync()
     {
         // Reentrada: um status repetido nao inicia uma segunda troca em curso.
-        if (Interlocked.Exchange(ref _handingOver, 1) != 0 || HasActiveSession) return;
+        if (HasActiveSession || Interlocked.Exchange(ref _handingOver, 1) != 0) return;
         // The exported key bytes are zeroed in finally, whatever the outcome of the offer.
         var key = _device.Identity.ExportForMachineService();
         try
@@ -165,7 +165,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
 
     public bool HasActiveSession => !_sessions.IsEmpty;
 
-    public SignalingState ConnectionState => _signaling?.State ?? SignalingState.Offline;
+    public SignalingState ConnectionState => _signaling?.State ?? SignalingState.Disconnected;
 
     public string? ConnectionError => _signaling?.LastError;
 
@@ -203,9 +203,9 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
         signaling.StateChanged += (_, state) =>
         {
             ConnectionChanged?.Invoke(this, state);
-            // Every transition to Connected, including reconnects, republishes the current code.
-            if (state == SignalingState.Connected) PublishAccessCode(_currentCode);
-            else if (state == SignalingState.Faulted && signaling.LastErrorCode == "id-conflict")
+            // Every transition to Online, including reconnects, republishes the current code.
+            if (state == SignalingState.Online) PublishAccessCode(_currentCode);
+            else if (state == SignalingState.Rejected && signaling.LastErrorCode == "id-conflict")
                 _ = Task.Run(() => RecoverFromIdConflictAsync(signaling));
         };
         signaling.MessageReceived += (_, message) => OnMessage(message);
@@ -251,7 +251,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
             await current.DisposeAsync().ConfigureAwait(false);
 
         regenerate();
-        await _audit.RecordAsync(AuditEventType.IdentityRotated, details: new Dictionary<string, string>
+        await _audit.RecordAsync(AuditEventType.DeviceIdentityRegenerated, details: new Dictionary<string, string>
         {
             ["reason"] = reason,
             ["fingerprint"] = _device.Identity.Fingerprint
@@ -283,7 +283,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
         if (agentServing)
             Agent.PublishCodeAsync(base64, code?.ExpiresAt);
 
-        if (_signaling?.State != SignalingState.Connected)
+        if (_signaling?.State != SignalingState.Online)
             return;
 
         // So publica por esta conexao se o agente nao esta servindo; do contrario
@@ -301,7 +301,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
     /// </summary>
     public async Task<IReadOnlyList<SessionHistoryItem>> RequestHistoryAsync(TimeSpan? timeout = null)
     {
-        if (_signaling is not { State: SignalingState.Connected } signaling)
+        if (_signaling is not { State: SignalingState.Online } signaling)
             return [];
 
         // Continuations run asynchronously, so completing from OnMessage does not run the caller
@@ -340,11 +340,11 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
         CancellationToken cancellationToken,
         string? unattendedPassword = null)
     {
-        if (_signaling is not { State: SignalingState.Connected } signaling)
+        if (_signaling is not { State: SignalingState.Online } signaling)
             return new OutgoingResult(false, "Sem conexão com o servidor ÁgilDesk.");
 
         var state = new SessionStateMachine();
-        state.TransitionTo(SessionState.RequestCreated);
+        state.TransitionTo(SessionState.Requesting);
         var requestId = Guid.NewGuid().ToString("N");
         var pendingTcs = new TaskCompletionSource<SessionPendingMessage?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Registered before sending, so a SessionPendingMessage that arrives immediately is not
@@ -353,7 +353,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
 
         // Audited before sending. Only permissions are recorded, never the code or password.
         await _audit.RecordAsync(AuditEventType.SessionRequested,
-            targetDeviceId: targetDeviceId,
+            remoteDeviceId: targetDeviceId,
             details: new Dictionary<string, string> { ["permissions"] = permissions.ToString() }).ConfigureAwait(false);
 
         try
@@ -371,13 +371,13 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
             var pending = await pendingTcs.Task.WaitAsync(TimeSpan.FromSeconds(15), cancellationToken).ConfigureAwait(false);
             if (pending is null)
             {
-                state.TransitionTo(SessionState.Failed, SessionEndReason.TargetUnavailable);
+                state.TransitionTo(SessionState.Failed, SessionEndReason.Refused);
                 // _lastFailure is the text OnMessage set from the failure reason. The literal is
                 // used when none was set.
                 return new OutgoingResult(false, _lastFailure ?? "Computador indisponível: confira o ID e se o ÁgilDesk está aberto e conectado nele.");
             }
 
-            state.TransitionTo(SessionState.PendingAuthorization);
+            state.TransitionTo(SessionState.AwaitingAuthorization);
             _states[pending.SessionId] = state;
             // GetOrAdd, not a new source, because OnAuthorized may already have created and
             // completed the entry if the authorization arrived before this line ran.
@@ -400,8 +400,8 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
                 var reason = state.EndReason;
                 var text = reason switch
                 {
-                    SessionEndReason.Rejected => "O usuário do computador remoto recusou o acesso.",
-                    SessionEndReason.TimedOutWaitingConsent => "O pedido expirou sem resposta do usuário remoto.",
+                    SessionEndReason.Refused => "O usuário do computador remoto recusou o acesso.",
+                    SessionEndReason.RequestExpired => "O pedido expirou sem resposta do usuário remoto.",
                     SessionEndReason.Cancelled => "Pedido cancelado.",
                     _ => "Pedido encerrado: " + SessionStateText.ToDisplay(reason) + "."
                 };
@@ -453,13 +453,13 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
         // for OnAuthorized to reuse.
         if (!accept)
         {
-            request.State.TryTransitionTo(SessionState.Ended, SessionEndReason.Rejected);
+            request.State.TryTransitionTo(SessionState.Closing, SessionEndReason.Refused);
             request.State.TryTransitionTo(SessionState.Closed);
             _states.TryRemove(sessionId, out _);
         }
 
-        await _audit.RecordAsync(accept ? AuditEventType.SessionAuthorized : AuditEventType.SessionRejected,
-            targetDeviceId: request.Message.FromDeviceId,
+        await _audit.RecordAsync(accept ? AuditEventType.SessionAuthorized : AuditEventType.SessionRefused,
+            remoteDeviceId: request.Message.FromDeviceId,
             sessionId: sessionId,
             details: new Dictionary<string, string>
             {
@@ -478,7 +478,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
     /// </summary>
     public async Task<SessionAuthorizedMessage?> RejoinAsync(string sessionId, TimeSpan timeout)
     {
-        if (_signaling is not { State: SignalingState.Connected } signaling) return null;
+        if (_signaling is not { State: SignalingState.Online } signaling) return null;
 
         var tcs = new TaskCompletionSource<SessionAuthorizedMessage?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The indexer replaces any earlier waiter for the same session id.
@@ -494,7 +494,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
                 ? authorized
                 : null; // nulo = a sessao foi encerrada durante o rejoin
         }
-        catch (TimeoutException)
+        catch (Exception ex) when (ex is TimeoutException or InvalidOperationException or System.Net.WebSockets.WebSocketException)
         {
             return null;
         }
@@ -517,7 +517,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
 
         // Sessions end first, while the connection still exists.
         foreach (var session in _sessions.Values)
-            await session.EndAsync(SessionEndReason.UserCancelled).ConfigureAwait(false);
+            await session.EndAsync(SessionEndReason.LocalUserEnded).ConfigureAwait(false);
 
         // O agente nao e filho desta conexao: ela encerra, o servico continua.
         if (_signaling is not null)
@@ -561,8 +561,8 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
             case IncomingSessionMessage incoming:
             {
                 var state = new SessionStateMachine();
-                state.TransitionTo(SessionState.RequestCreated);
-                state.TransitionTo(SessionState.PendingAuthorization);
+                state.TransitionTo(SessionState.Requesting);
+                state.TransitionTo(SessionState.AwaitingAuthorization);
                 // Stored so that RespondAsync, OnAuthorized and OnEnded find this same state by
                 // session id.
                 _states[incoming.SessionId] = state;
@@ -606,12 +606,13 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
         if (!_states.TryGetValue(m.SessionId, out var state))
         {
             state = new SessionStateMachine();
-            state.TransitionTo(SessionState.RequestCreated);
-            state.TransitionTo(SessionState.PendingAuthorization);
+            state.TransitionTo(SessionState.Requesting);
+            state.TransitionTo(SessionState.AwaitingAuthorization);
             _states[m.SessionId] = state;
         }
 
-        var session = new HostSession(this, m, state, _device.Identity, _audit, _loggerFactory.CreateLogger<HostSession>(), MaxFileBytes);
+        var session = new HostSession(this, m, state, _device.Identity, _audit, _loggerFactory.CreateLogger<HostSession>(), MaxFileBytes,
+            permissions => new InProcessHostMedia(permissions, _loggerFactory.CreateLogger<InProcessHostMedia>(), allowTouch: true, followInputDesktop: false));
         // Registered before the event and start, so HasActiveSession and Forget already see it.
         _sessions[m.SessionId] = session;
         session.Ended += (_, _) => Forget(m.SessionId);
@@ -637,7 +638,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
         // dialog.
         if (_states.TryRemove(m.SessionId, out var state))
         {
-            state.TryTransitionTo(SessionState.Ended, m.Reason);
+            state.TryTransitionTo(SessionState.Closing, m.Reason);
             state.TryTransitionTo(SessionState.Closed);
             IncomingRequestClosed?.Invoke(this, m.SessionId);
         }

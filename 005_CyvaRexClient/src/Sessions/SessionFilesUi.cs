@@ -15,11 +15,11 @@ public sealed class SessionFilesUi
 {
     private readonly PeerSession _session;
     private readonly Dispatcher _dispatcher;
-    private readonly Func<Window> _owner;
+    private readonly Func<Window?> _owner;
     private readonly SemaphoreSlim _acceptLock = new(1, 1);
     private TransfersWindow? _window;
 
-    public SessionFilesUi(PeerSession session, Func<Window> owner)
+    public SessionFilesUi(PeerSession session, Func<Window?> owner)
     {
         ArgumentNullException.ThrowIfNull(session);
         _session = session;

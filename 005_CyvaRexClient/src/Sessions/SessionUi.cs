@@ -206,7 +206,7 @@ public sealed class SessionUi
         indicator.Show();
         // Onda 9D — Bandeja: sessão compartilhando fica acessível (e encerrável)
         // mesmo com a janela do aviso minimizada.
-        var trayEntry = _tray.AddSession(session.PeerDisplay, files.Show, () => _ = session.EndAsync(SessionEndReason.LocalUser));
+        var trayEntry = _tray.AddSession(session.PeerDisplay, files.Show, () => _ = session.EndAsync(SessionEndReason.LocalUserEnded));
         _logger.LogInformation(
             "Aviso de acesso exibido (fora da captura: {Excluded})", indicator.IsExcludedFromCapture);
         // Ponteiro do apresentado: overlay transparente recebe POINTER_UPDATE;
@@ -223,11 +223,21 @@ public sealed class SessionUi
                 presenter.HidePointer();
             }
         });
-        session.Ended += (_, _) => _dispatcher!.InvokeAsync(() =>
+        // O aviso fecha quando a sessão termina e o motivo é mostrado; o evento desce na thread de
+        // quem derrubou a conexão.
+        session.Ended += (_, reason) => _dispatcher!.InvokeAsync(() =>
         {
             indicator.CloseForSessionEnd();
             presenter.Close();
             trayEntry.Dispose();
+            // The windows are closed before the message box, because MessageBox.Show blocks until
+            // it is dismissed.
+            MessageBox.Show(
+                $"O acesso remoto de {session.PeerDisplay} terminou.\n\nMotivo: {SessionStateText.ToDisplay(reason)}" +
+                    (session.FailureDetail is { } detail ? "\n" + detail : string.Empty),
+                "ÁgilDesk",
+                MessageBoxButton.OK,
+                MessageBoxImage.Information);
         });
     }
 }

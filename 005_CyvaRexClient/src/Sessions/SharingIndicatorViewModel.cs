@@ -70,7 +70,7 @@ public sealed partial class SharingIndicatorViewModel : ObservableObject
         // Texto do estado atual
         (TitleText, DetailText) = _session.CurrentState switch
         {
-            SessionState.Active => (
+            SessionState.Connected => (
                 (_session.IsUnattended ? "Acesso não supervisionado: " : "Acesso remoto: ")
                 + (_session.CanControl
                     ? (_session.IsElevated ? "vendo e controlando, inclusive telas de administrador" : "vendo e controlando")
@@ -81,7 +81,7 @@ public sealed partial class SharingIndicatorViewModel : ObservableObject
                 "Conexão perdida",
                 $"tentando retomar com {PeerDisplay}…"),
 
-            SessionState.Closed or SessionState.Rejected => (
+            SessionState.Closed or SessionState.Failed => (
                 "Acesso encerrado",
                 $"{PeerDisplay}"),
 
@@ -124,11 +124,5 @@ public sealed record PointerOption(RemotePointerMode Mode, string Name)
     /// <summary>
     /// Combos show the name instead of the record's default member list.
     /// </summary>
-    public override string ToString() => Name;
-}
-
-/// <summary>Faixa de qualidade (teto de banda), para o combo.</summary>
-public sealed record QualityOption(string Name, int Kbps)
-{
     public override string ToString() => Name;
 }

@@ -1,6 +1,8 @@
 using System.ComponentModel;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 
 namespace CyvaRex.Client.Sessions;
 
@@ -22,6 +24,23 @@ public partial class SharingIndicatorWindow : System.Windows.Window
         Loaded += (_, _) => Reposition();
         SizeChanged += (_, _) => Reposition();
     }
+
+    /// <summary>O aviso não aparece na imagem enviada a quem acessa (Windows 10 2004 ou mais novo).</summary>
+    public bool IsExcludedFromCapture { get; private set; }
+
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        IsExcludedFromCapture = ExcludeFromCapture(this);
+    }
+
+    internal static bool ExcludeFromCapture(Window window) =>
+        SetWindowDisplayAffinity(new WindowInteropHelper(window).Handle, WdaExcludeFromCapture);
+
+    private const uint WdaExcludeFromCapture = 0x11;
+
+    [DllImport("user32.dll")]
+    private static extern bool SetWindowDisplayAffinity(nint window, uint affinity);
 
     public void CloseForSessionEnd()
     {

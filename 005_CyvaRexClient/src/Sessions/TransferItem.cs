@@ -52,18 +52,18 @@ public sealed partial class TransferItem : ObservableObject
         Succeeded = p.State == TransferState.Completed;
         // Cancelled and refused transfers count as failures, so only a completed one shows as
         // succeeded.
-        Failed = p.State is TransferState.Failed or TransferState.Cancelled or TransferState.Refused;
+        Failed = p.State is TransferState.Failed or TransferState.Cancelled or TransferState.Rejected;
 
         // An unlisted state falls through to the failure text.
         Status = p.State switch
         {
-            TransferState.Queued => "Preparando (verificação de integridade)…",
-            TransferState.WaitingForApproval => p.Message ?? "Aguardando…",
+            TransferState.Hashing => "Preparando (verificação de integridade)…",
+            TransferState.WaitingAcceptance => p.Message ?? "Aguardando…",
             TransferState.Transferring =>
                 $"{FormatBytes(p.Transferred)} de {FormatBytes(p.Size)} · {FormatBytes((long)p.BytesPerSecond)}/s",
             TransferState.Verifying => "Conferindo a integridade (SHA-256)…",
             TransferState.Completed => p.Outgoing ? "Entregue e conferido" : "Recebido e conferido: " + p.Message,
-            TransferState.Refused => "Recusado: " + p.Message,
+            TransferState.Rejected => "Recusado: " + p.Message,
             TransferState.Cancelled => p.Message ?? "Cancelado",
             _ => "Falhou: " + p.Message,
         };

@@ -1,3 +1,4 @@
+using CyvaRex.Sharing;
 using CyvaRex.Transport.Files;
 using Microsoft.Win32;
 using System;

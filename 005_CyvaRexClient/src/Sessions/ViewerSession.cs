@@ -12,20 +12,10 @@ using CyvaRex.Security.Identity;
 using CyvaRex.Client.Sessions.Input;
 using CyvaRex.Sharing;
 using CyvaRex.Sharing.Input;
-using CyvaRex.Sharing.Transfers;
 using CyvaRex.Transport;
 using Microsoft.Extensions.Logging;
 
 namespace CyvaRex.Client.Sessions;
-
-/// <summary>Indicadores de qualidade de uma sessão de visualização.</summary>
-public sealed record ViewerStatistics(
-    double Fps,
-    double KilobitsPerSecond,
-    SampleSummary LatencyMs,
-    double RttMs,
-    double DecodeMs,
-    long Frames);
 
 /// <summary>Sessão do cliente: recebe e exibe a tela remota e solicita controle.</summary>
 public sealed class ViewerSession : PeerSession
@@ -73,7 +63,7 @@ public sealed class ViewerSession : PeerSession
     /// quadro; pode mudar durante a visualização.</summary>
     public bool ShowRemoteCursor { get; set; } = true;
 
-    public ViewerSession(SessionCoordinator coordinator,
+    public ViewerSession(ISessionSignaling coordinator,
         SessionAuthorizedMessage authorization, SessionStateMachine state,
         DeviceIdentity identity, AuditRecorder audit, ILogger<ViewerSession> logger,
         long maxFileBytes)
@@ -97,7 +87,7 @@ public sealed class ViewerSession : PeerSession
     public RemoteInputBlock InputBlock { get; private set; } = RemoteInputBlock.None;
 
     /// <summary>Verdadeiro quando o usuário remoto concedeu o direito de controlar.</summary>
-    public bool ControlGranted => Permissions.IsGranted(SessionPermissions.Control);
+    public bool ControlGranted => Permissions.IsGranted(SessionPermissions.ControlInput);
 
     /// <summary>Verdadeiro quando o usuário do cliente quer enviar o controle ao host. Liga
     /// por omissão; o toolbar do desenho pode desligar e ligar de volta.</summary>
@@ -126,13 +116,13 @@ public sealed class ViewerSession : PeerSession
     /// <summary>Verdadeiro quando as teclas e botões digitados na janela viram controle
     /// real no host.</summary>
     public bool CanSendInput =>
-        ControlGranted && ControlEnabled && State.State == SessionState.Established;
+        ControlGranted && ControlEnabled && State.State == SessionState.Connected;
 
     public void SendMouse(MouseInputMessage mouse)
     {
         if (CanSendInput)
         {
-            _input.Writer.TryWrite((PeerMessageType.InputMouse, PeerMessages.EncodeMouse(mouse)));
+            _input.Writer.TryWrite((PeerMessageType.MouseInput, PeerMessages.EncodeMouse(mouse)));
         }
     }
 
@@ -140,7 +130,7 @@ public sealed class ViewerSession : PeerSession
     {
         if (CanSendInput)
         {
-            _input.Writer.TryWrite((PeerMessageType.InputKey, PeerMessages.EncodeKey(key)));
+            _input.Writer.TryWrite((PeerMessageType.KeyInput, PeerMessages.EncodeKey(key)));
         }
     }
 
@@ -149,7 +139,7 @@ public sealed class ViewerSession : PeerSession
     /// </summary>
     public void SendPointer(int x, int y, bool visible)
     {
-        if (State.State == SessionState.Established)
+        if (State.State == SessionState.Connected)
         {
             _input.Writer.TryWrite(
                 (PeerMessageType.InputPointer, PeerMessages.EncodePointer(x, y, visible)));
@@ -162,7 +152,7 @@ public sealed class ViewerSession : PeerSession
     {
         // This does not check CanSendInput, so it is still queued right after ControlEnabled turns
         // false.
-        _input.Writer.TryWrite((PeerMessageType.InputReleaseAll, Array.Empty<byte>()));
+        _input.Writer.TryWrite((PeerMessageType.ReleaseAllInput, Array.Empty<byte>()));
     }
 
     /// <summary>Envia uma combinação do catálogo: uma ação do sistema (Ctrl+Alt+Del e
@@ -192,7 +182,7 @@ public sealed class ViewerSession : PeerSession
 
         foreach (var (virtualKey, extended) in shortcut.Keys)
         {
-            SendKey(new KeyInputMessage(virtualKey, extended, IsDown: true));
+            SendKey(new KeyInputMessage(virtualKey, extended, Down: true));
         }
 
         // Keys are released in reverse order. For Ctrl+Shift+Esc that is Esc, then Shift, then
@@ -200,7 +190,7 @@ public sealed class ViewerSession : PeerSession
         for (var index = shortcut.Keys.Count - 1; index >= 0; index--)
         {
             SendKey(new KeyInputMessage(
-                shortcut.Keys[index].VirtualKey, shortcut.Keys[index].Extended, IsDown: false));
+                shortcut.Keys[index].VirtualKey, shortcut.Keys[index].Extended, Down: false));
         }
     }
 
@@ -221,7 +211,7 @@ public sealed class ViewerSession : PeerSession
 
     /// <summary>Solicita ao host mudar a qualidade da decodificação.</summary>
     public Task SetQualityAsync(int kbps) =>
-        SendAsync(PeerMessageType.SetQuality, PeerMessages.EncodeInt32(kbps));
+        SendAsync(PeerMessageType.QualityRequest, PeerMessages.EncodeInt32(kbps));
 
     /// <summary>Solicita ao host capturar outro monitor.</summary>
     public Task SelectMonitorAsync(int index) =>
@@ -268,7 +258,7 @@ public sealed class ViewerSession : PeerSession
         // After a resume, the host is asked for a key frame, since the decoder only restarts on
         // one.
         return resumed
-            ? SendAsync(PeerMessageType.RequestKeyFrame, ReadOnlyMemory<byte>.Empty)
+            ? SendAsync(PeerMessageType.KeyFrameRequest, ReadOnlyMemory<byte>.Empty)
             : Task.CompletedTask;
     }
 
@@ -297,25 +287,24 @@ public sealed class ViewerSession : PeerSession
     {
         switch (frame.Type)
         {
-            case PeerMessageType.Video:
+            case PeerMessageType.VideoFrame:
                 CountBytes(frame.Payload.Length);
                 _frames.Writer.TryWrite(PeerMessages.DecodeVideo(frame.Payload));
                 break;
-            case PeerMessageType.Cursor:
+            case PeerMessageType.CursorUpdate:
                 OnCursor(PeerMessages.DecodeCursor(frame.Payload));
                 break;
-            case PeerMessageType.Monitors:
+            case PeerMessageType.MonitorList:
                 MonitorsReceived?.Invoke(this, PeerMessages.DecodeMonitors(frame.Payload));
                 break;
-            case PeerMessageType.PermissionRevoke:
+            case PeerMessageType.PermissionsChanged:
                 // O host só baixa permissões; nunca concede o que a sessão não tem.
                 var removed = (SessionPermissions)PeerMessages.DecodeInt32(frame.Payload);
-                var previous = Permissions.Granted;
-                var next = Permissions.Revoke(Permissions.Granted & ~removed);
+                var revoked = Permissions.Revoke(removed);
                 // The event fires only when a permission was actually removed.
-                if (next != previous)
+                if (revoked != SessionPermissions.None)
                 {
-                    Logger.LogInformation(
+                    Logger?.LogInformation(
                         "Sessão {SessionId}: usuário remoto revogou {Removed}", SessionId, removed);
                     ControlChanged?.Invoke(this, EventArgs.Empty);
                 }
@@ -409,7 +398,7 @@ public sealed class ViewerSession : PeerSession
         catch (Exception ex)
         {
             // Any exception here ends decoding for the rest of the session and fails it.
-            Logger.LogError(ex, "Sessão {SessionId}: falha na decodificação", SessionId);
+            Logger?.LogError(ex, "Sessão {SessionId}: falha na decodificação", SessionId);
             FailAsync("Falha ao decodificar o vídeo", ex);
         }
         finally

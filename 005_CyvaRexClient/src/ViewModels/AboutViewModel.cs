@@ -9,9 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace CyvaRex.Client.ViewModels;
 
-/// <summary>Um componente de terceiros embarcado + sua licença.</summary>
-public sealed record ThirdPartyComponent(string Name, string License, string Purpose);
-
 /// <summary>
 /// Tela Sobre: versão/rodapé do app, opções de suporte, verificação de atualizações
 /// e componentes de terceiros.

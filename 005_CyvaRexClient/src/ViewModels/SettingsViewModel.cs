@@ -180,7 +180,7 @@ public sealed partial class SettingsViewModel : ObservableObject, INavigationAwa
         // Only option names are joined, for example "FriendlyName,StartWithWindows". An unchanged
         // save writes no audit entry.
         if (changed.Count > 0)
-            await _audit.RecordAsync(AuditEventType.SettingsChanged, metadata: new Dictionary<string, string> { ["changed"] = string.Join(",", changed) }).ConfigureAwait(true);
+            await _audit.RecordAsync(AuditEventType.SettingsChanged, details: new Dictionary<string, string> { ["changed"] = string.Join(",", changed) }).ConfigureAwait(true);
         // This reads the stored value, so the startup registration follows what the store kept
         // after normalization.
         _startup.Apply(_settings.Current.StartWithWindows);

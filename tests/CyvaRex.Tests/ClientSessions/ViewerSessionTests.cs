@@ -1,0 +1,172 @@
+using System.Net.Security;
+using CyvaRex.Capture;
+using CyvaRex.Capture.Encode;
+using CyvaRex.Client.Sessions;
+using CyvaRex.Core.Permissions;
+using CyvaRex.Core.Protocol;
+using CyvaRex.Core.Sessions;
+using CyvaRex.Infrastructure.Audit;
+using CyvaRex.Security.Identity;
+using CyvaRex.Sharing;
+using CyvaRex.Tests.Transport;
+using CyvaRex.Transport;
+using CyvaRex.Transport.Files;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace CyvaRex.Tests.ClientSessions;
+
+/// <summary>
+/// Uma ViewerSession do cliente e uma HostSession autorizadas pelo servidor substituto, pela
+/// retransmissão e o TLS de ponta a ponta. Só a tela do host é um dublê; nenhum quadro de vídeo
+/// chega ao decodificador (Media Foundation não roda aqui).
+/// </summary>
+[Collection(StandInServerCollection.Name)]
+public sealed class ViewerSessionTests(StandInServerFixture fixture) : IAsyncLifetime
+{
+    private static readonly TimeSpan Timeout = StandInServerFixture.Timeout;
+    private const SessionPermissions AllWithFiles = SessionPermissionRules.StandardSupport | SessionPermissions.FileTransfer;
+    private readonly string _folder = Directory.CreateTempSubdirectory("cyvarex-sessions-").FullName;
+    private readonly List<IAsyncDisposable> _owned = [];
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
+    {
+        foreach (var owned in Enumerable.Reverse(_owned)) await owned.DisposeAsync();
+        Directory.Delete(_folder, recursive: true);
+    }
+
+    [Fact]
+    public async Task Viewer_gets_the_monitors_and_its_quality_and_monitor_choices_reach_the_host()
+    {
+        var (viewer, _, media, monitors) = await ConnectAsync(AllWithFiles);
+
+        Assert.Equal(2, (await monitors).Count);
+        await viewer.SetQualityAsync(1000);
+        await viewer.SelectMonitorAsync(1);
+
+        Assert.Equal(1000, await media.Bitrate.Task.WaitAsync(Timeout));
+        Assert.Equal(1, await media.SecondCapture.Task.WaitAsync(Timeout));
+    }
+
+    [Theory]
+    [InlineData(SessionPermissions.ViewScreen, 0)]
+    [InlineData(SessionPermissionRules.StandardSupport, 1)]
+    public async Task Mouse_input_reaches_the_host_only_with_control(SessionPermissions granted, int applied)
+    {
+        var (viewer, _, media, _) = await ConnectAsync(granted);
+
+        viewer.SendMouse(new MouseInputMessage(MouseAction.Move, 5, 5));
+        // A soltura segue a mesma fila da entrada: quando chega ao host, o mouse já passou.
+        viewer.ReleaseAllInput();
+        await media.Released.Task.WaitAsync(Timeout);
+
+        Assert.Equal(applied, media.Applied);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Ending_on_one_side_ends_the_other(bool viewerEnds)
+    {
+        var (viewer, host, _, _) = await ConnectAsync(AllWithFiles);
+        var (ending, other) = viewerEnds ? ((PeerSession)viewer, (PeerSession)host) : (host, viewer);
+        var ended = new TaskCompletionSource<SessionEndReason>(TaskCreationOptions.RunContinuationsAsynchronously);
+        other.Ended += (_, reason) => ended.TrySetResult(reason);
+
+        await ending.EndAsync(SessionEndReason.LocalUserEnded);
+
+        await ended.Task.WaitAsync(Timeout);
+        Assert.Equal(SessionState.Closed, other.State.State);
+    }
+
+    [Fact]
+    public async Task A_file_sent_from_the_viewer_arrives_at_the_host()
+    {
+        var (viewer, host, _, _) = await ConnectAsync(AllWithFiles);
+        var source = Path.Combine(_folder, "relatorio.bin");
+        var content = new byte[300_000];
+        Random.Shared.NextBytes(content);
+        await File.WriteAllBytesAsync(source, content);
+        var destination = Path.Combine(_folder, "recebido.bin");
+        host.Files.OfferReceived += offer => _ = offer.AcceptAsync(destination);
+
+        var result = await viewer.Files.SendFileAsync(source).WaitAsync(Timeout);
+
+        Assert.Equal(TransferState.Completed, result.State);
+        Assert.Equal(content, await File.ReadAllBytesAsync(destination));
+    }
+
+    /// <summary>As duas sessões iniciadas e o viewer conectado; o host já mandou a lista de monitores.</summary>
+    private async Task<(ViewerSession Viewer, HostSession Host, FakeMedia Media, Task<IReadOnlyList<RemoteMonitorInfo>> Monitors)>
+        ConnectAsync(SessionPermissions granted)
+    {
+        var hostIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
+        var viewerIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
+        var (toHost, toViewer) = await fixture.AuthorizeAsync(hostIdentity, viewerIdentity);
+        var media = new FakeMedia();
+        var host = new HostSession(new NoSignaling(), toHost with { GrantedPermissions = (int)granted }, new SessionStateMachine(),
+            hostIdentity, Audit(hostIdentity), NullLogger<HostSession>.Instance, 1 << 20, _ => media);
+        var viewer = new ViewerSession(new NoSignaling(), toViewer with { GrantedPermissions = (int)granted }, new SessionStateMachine(),
+            viewerIdentity, Audit(viewerIdentity), NullLogger<ViewerSession>.Instance, 1 << 20);
+        _owned.AddRange([viewer, host]);
+
+        var monitors = new TaskCompletionSource<IReadOnlyList<RemoteMonitorInfo>>(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.MonitorsReceived += (_, list) => monitors.TrySetResult(list);
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.StateChanged += (_, change) => { if (change.To == SessionState.Connected) connected.TrySetResult(); };
+        _ = host.StartAsync();
+        _ = viewer.StartAsync();
+        await connected.Task.WaitAsync(Timeout);
+        await media.FirstCapture.Task.WaitAsync(Timeout);
+        return (viewer, host, media, monitors.Task.WaitAsync(Timeout));
+    }
+
+    private AuditRecorder Audit(DeviceIdentity identity) =>
+        new(new HashChainedAuditLog(Path.Combine(_folder, "audit-" + identity.Id.Value), TimeProvider.System),
+            () => identity.Id.Value, TimeProvider.System, NullLogger<AuditRecorder>.Instance);
+
+    private sealed class NoSignaling : ISessionSignaling
+    {
+        public RemoteCertificateValidationCallback CertificatePolicy { get; } = (_, _, _, _) => true;
+        public Task NotifyEndedAsync(string sessionId, SessionEndReason reason) => Task.CompletedTask;
+        public Task<SessionAuthorizedMessage?> RejoinAsync(string sessionId, TimeSpan timeout) => Task.FromResult<SessionAuthorizedMessage?>(null);
+        public void RefreshSignaling() { }
+    }
+
+    /// <summary>Dublê da tela do host: dois monitores, nenhum quadro; registra o que o viewer pediu.</summary>
+    private sealed class FakeMedia : IHostMedia
+    {
+        public readonly TaskCompletionSource<int> FirstCapture = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public readonly TaskCompletionSource<int> SecondCapture = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public readonly TaskCompletionSource<int> Bitrate = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public readonly TaskCompletionSource Released = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public int Applied;
+
+        public event Action<EncodedFrame>? FrameEncoded { add { } remove { } }
+        public event Action<CursorUpdateMessage>? CursorChanged { add { } remove { } }
+        public event Action<int>? InputBlockChanged { add { } remove { } }
+        public event Action<string>? Failed { add { } remove { } }
+
+        public string EncoderName => "falso";
+        public string StatusMessage => string.Empty;
+        public PixelRect CaptureBounds => PixelRect.FromSize(1920, 1080);
+
+        public IReadOnlyList<RemoteMonitorInfo> GetMonitors() =>
+            [new RemoteMonitorInfo(0, @"\\.\DISPLAY1", 1920, 1080, true), new RemoteMonitorInfo(1, @"\\.\DISPLAY2", 1280, 1024, false)];
+
+        public void StartCapture(int monitorIndex, int bitrateKbps, Func<bool> canEncode)
+        {
+            if (!FirstCapture.TrySetResult(monitorIndex)) SecondCapture.TrySetResult(monitorIndex);
+        }
+
+        public int StopCapture() => 0;
+        public void SetBitrate(int kbps) => Bitrate.TrySetResult(kbps);
+        public void RequestKeyFrame() { }
+        public void Apply(MouseInputMessage mouse) => Interlocked.Increment(ref Applied);
+        public void Apply(KeyInputMessage key) => Interlocked.Increment(ref Applied);
+        public int ReleaseAll() { Released.TrySetResult(); return 0; }
+        public bool Perform(RemoteSpecialAction action) => true;
+        public void Dispose() { }
+    }
+}
