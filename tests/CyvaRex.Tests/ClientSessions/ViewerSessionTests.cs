@@ -1,6 +1,3 @@
-using System.Net.Security;
-using CyvaRex.Capture;
-using CyvaRex.Capture.Encode;
 using CyvaRex.Client.Sessions;
 using CyvaRex.Core.Permissions;
 using CyvaRex.Core.Protocol;
@@ -8,6 +5,7 @@ using CyvaRex.Core.Sessions;
 using CyvaRex.Infrastructure.Audit;
 using CyvaRex.Security.Identity;
 using CyvaRex.Sharing;
+using CyvaRex.Tests.Sharing;
 using CyvaRex.Tests.Transport;
 using CyvaRex.Transport;
 using CyvaRex.Transport.Files;
@@ -46,7 +44,7 @@ public sealed class ViewerSessionTests(StandInServerFixture fixture) : IAsyncLif
         await viewer.SelectMonitorAsync(1);
 
         Assert.Equal(1000, await media.Bitrate.Task.WaitAsync(Timeout));
-        Assert.Equal(1, await media.SecondCapture.Task.WaitAsync(Timeout));
+        Assert.Equal(1, await media.Restarted.Task.WaitAsync(Timeout));
     }
 
     [Theory]
@@ -98,13 +96,13 @@ public sealed class ViewerSessionTests(StandInServerFixture fixture) : IAsyncLif
     }
 
     /// <summary>As duas sessões iniciadas e o viewer conectado; o host já mandou a lista de monitores.</summary>
-    private async Task<(ViewerSession Viewer, HostSession Host, FakeMedia Media, Task<IReadOnlyList<RemoteMonitorInfo>> Monitors)>
+    private async Task<(ViewerSession Viewer, HostSession Host, FakeHostMedia Media, Task<IReadOnlyList<RemoteMonitorInfo>> Monitors)>
         ConnectAsync(SessionPermissions granted)
     {
         var hostIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
         var viewerIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
         var (toHost, toViewer) = await fixture.AuthorizeAsync(hostIdentity, viewerIdentity);
-        var media = new FakeMedia();
+        var media = new FakeHostMedia();
         var host = new HostSession(new NoSignaling(), toHost with { GrantedPermissions = (int)granted }, new SessionStateMachine(),
             hostIdentity, Audit(hostIdentity), NullLogger<HostSession>.Instance, 1 << 20, _ => media);
         var viewer = new ViewerSession(new NoSignaling(), toViewer with { GrantedPermissions = (int)granted }, new SessionStateMachine(),
@@ -118,55 +116,11 @@ public sealed class ViewerSessionTests(StandInServerFixture fixture) : IAsyncLif
         _ = host.StartAsync();
         _ = viewer.StartAsync();
         await connected.Task.WaitAsync(Timeout);
-        await media.FirstCapture.Task.WaitAsync(Timeout);
+        await media.Started.Task.WaitAsync(Timeout);
         return (viewer, host, media, monitors.Task.WaitAsync(Timeout));
     }
 
     private AuditRecorder Audit(DeviceIdentity identity) =>
         new(new HashChainedAuditLog(Path.Combine(_folder, "audit-" + identity.Id.Value), TimeProvider.System),
             () => identity.Id.Value, TimeProvider.System, NullLogger<AuditRecorder>.Instance);
-
-    private sealed class NoSignaling : ISessionSignaling
-    {
-        public RemoteCertificateValidationCallback CertificatePolicy { get; } = (_, _, _, _) => true;
-        public Task NotifyEndedAsync(string sessionId, SessionEndReason reason) => Task.CompletedTask;
-        public Task<SessionAuthorizedMessage?> RejoinAsync(string sessionId, TimeSpan timeout) => Task.FromResult<SessionAuthorizedMessage?>(null);
-        public void RefreshSignaling() { }
-    }
-
-    /// <summary>Dublê da tela do host: dois monitores, nenhum quadro; registra o que o viewer pediu.</summary>
-    private sealed class FakeMedia : IHostMedia
-    {
-        public readonly TaskCompletionSource<int> FirstCapture = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public readonly TaskCompletionSource<int> SecondCapture = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public readonly TaskCompletionSource<int> Bitrate = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public readonly TaskCompletionSource Released = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public int Applied;
-
-        public event Action<EncodedFrame>? FrameEncoded { add { } remove { } }
-        public event Action<CursorUpdateMessage>? CursorChanged { add { } remove { } }
-        public event Action<int>? InputBlockChanged { add { } remove { } }
-        public event Action<string>? Failed { add { } remove { } }
-
-        public string EncoderName => "falso";
-        public string StatusMessage => string.Empty;
-        public PixelRect CaptureBounds => PixelRect.FromSize(1920, 1080);
-
-        public IReadOnlyList<RemoteMonitorInfo> GetMonitors() =>
-            [new RemoteMonitorInfo(0, @"\\.\DISPLAY1", 1920, 1080, true), new RemoteMonitorInfo(1, @"\\.\DISPLAY2", 1280, 1024, false)];
-
-        public void StartCapture(int monitorIndex, int bitrateKbps, Func<bool> canEncode)
-        {
-            if (!FirstCapture.TrySetResult(monitorIndex)) SecondCapture.TrySetResult(monitorIndex);
-        }
-
-        public int StopCapture() => 0;
-        public void SetBitrate(int kbps) => Bitrate.TrySetResult(kbps);
-        public void RequestKeyFrame() { }
-        public void Apply(MouseInputMessage mouse) => Interlocked.Increment(ref Applied);
-        public void Apply(KeyInputMessage key) => Interlocked.Increment(ref Applied);
-        public int ReleaseAll() { Released.TrySetResult(); return 0; }
-        public bool Perform(RemoteSpecialAction action) => true;
-        public void Dispose() { }
-    }
 }

@@ -1,7 +1,4 @@
-using System.Net.Security;
 using System.Threading.Channels;
-using CyvaRex.Capture;
-using CyvaRex.Capture.Encode;
 using CyvaRex.Core.Permissions;
 using CyvaRex.Core.Protocol;
 using CyvaRex.Core.Sessions;
@@ -29,7 +26,7 @@ public class HostSessionTests(StandInServerFixture fixture)
         await using var s = await StartAsync(SessionPermissionRules.StandardSupport);
 
         var monitors = PeerMessages.DecodeMonitors((await s.NextAsync(PeerMessageType.MonitorList)).Payload);
-        Assert.True(Assert.Single(monitors).IsPrimary);
+        Assert.Equal([true, false], monitors.Select(m => m.IsPrimary));
         var canEncode = await s.Media.Started.Task.WaitAsync(Timeout);
         for (var i = 1; i <= 3; i++)
         {
@@ -90,7 +87,7 @@ public class HostSessionTests(StandInServerFixture fixture)
         var hostIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
         var viewerIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
         var (toHost, toViewer) = await fixture.AuthorizeAsync(hostIdentity, viewerIdentity);
-        var media = new FakeMedia();
+        var media = new FakeHostMedia();
         var audit = new AuditRecorder(new HashChainedAuditLog(Path.Combine(Path.GetTempPath(), "cyvarex-" + Guid.NewGuid()), TimeProvider.System),
             () => hostIdentity.Id.Value, TimeProvider.System, NullLogger<AuditRecorder>.Instance);
         var host = new HostSession(new NoSignaling(), toHost with { GrantedPermissions = (int)granted, Unattended = unattended },
@@ -105,7 +102,7 @@ public class HostSessionTests(StandInServerFixture fixture)
         return new Harness(host, media, viewer, channel, received.Reader);
     }
 
-    private sealed record Harness(HostSession Host, FakeMedia Media, PeerLink Viewer, SecureChannel Channel,
+    private sealed record Harness(HostSession Host, FakeHostMedia Media, PeerLink Viewer, SecureChannel Channel,
         ChannelReader<PeerFrame> Received) : IAsyncDisposable
     {
         /// <summary>O próximo frame do tipo pedido; os de outros tipos são pulados.</summary>
@@ -132,42 +129,5 @@ public class HostSessionTests(StandInServerFixture fixture)
             await Viewer.DisposeAsync();
             await Channel.DisposeAsync();
         }
-    }
-
-    private sealed class NoSignaling : ISessionSignaling
-    {
-        public RemoteCertificateValidationCallback CertificatePolicy { get; } = (_, _, _, _) => true;
-        public Task NotifyEndedAsync(string sessionId, SessionEndReason reason) => Task.CompletedTask;
-        public Task<SessionAuthorizedMessage?> RejoinAsync(string sessionId, TimeSpan timeout) => Task.FromResult<SessionAuthorizedMessage?>(null);
-        public void RefreshSignaling() { }
-    }
-
-    /// <summary>Dublê da tela: um monitor, frames emitidos pelo teste, entradas contadas.</summary>
-    private sealed class FakeMedia : IHostMedia
-    {
-        public readonly TaskCompletionSource<Func<bool>> Started = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public int Applied;
-
-        public event Action<EncodedFrame>? FrameEncoded;
-        public event Action<CursorUpdateMessage>? CursorChanged { add { } remove { } }
-        public event Action<int>? InputBlockChanged { add { } remove { } }
-        public event Action<string>? Failed { add { } remove { } }
-
-        public string EncoderName => "falso";
-        public string StatusMessage => string.Empty;
-        public PixelRect CaptureBounds => PixelRect.FromSize(1920, 1080);
-
-        public void Emit(int n) => FrameEncoded?.Invoke(new EncodedFrame(n, 1920, 1080, n == 1, [0, 0, 0, 1]));
-
-        public IReadOnlyList<RemoteMonitorInfo> GetMonitors() => [new RemoteMonitorInfo(0, @"\\.\DISPLAY1", 1920, 1080, true)];
-        public void StartCapture(int monitorIndex, int bitrateKbps, Func<bool> canEncode) => Started.TrySetResult(canEncode);
-        public int StopCapture() => 0;
-        public void SetBitrate(int kbps) { }
-        public void RequestKeyFrame() { }
-        public void Apply(MouseInputMessage mouse) => Interlocked.Increment(ref Applied);
-        public void Apply(KeyInputMessage key) => Interlocked.Increment(ref Applied);
-        public int ReleaseAll() => 0;
-        public bool Perform(RemoteSpecialAction action) => true;
-        public void Dispose() { }
     }
 }
