@@ -7,4 +7,8 @@ public sealed record DiagnosticCheck(
     string Category,
     string Name,
     DiagnosticStatus Status,
-    string Detail);
+    string Detail)
+{
+    /// <summary>Rótulo do status, o mesmo do relatório exportado.</summary>
+    public string StatusLabel => DiagnosticsReport.StatusLabel(Status);
+}

@@ -6,14 +6,16 @@ using CyvaRex.Client.Sessions;
 using CyvaRex.Core.Identity;
 using CyvaRex.Core.Permissions;
 using CyvaRex.Infrastructure.Configuration;
+using CyvaRex.Infrastructure.Identity;
 using CyvaRex.Transport;
 
 namespace CyvaRex.Client.ViewModels;
 
 /// <summary>
 /// Tela inicial: o ID e o código temporário deste computador, o estado da ligação com o servidor,
-/// e o acesso a outro computador pelo ID, com o código dele ou a senha do acesso não supervisionado
-/// (digitada ou guardada). Construído na thread da interface.
+/// e o acesso a outro computador pelo ID, com o código dele, a senha do acesso não supervisionado
+/// (digitada ou guardada) ou, sem nenhum dos dois, o aceite de quem está nele. Construído na thread
+/// da interface.
 /// </summary>
 public sealed partial class HomeViewModel : ObservableObject
 {
@@ -28,7 +30,7 @@ public sealed partial class HomeViewModel : ObservableObject
     private readonly TimeProvider _time;
 
     public HomeViewModel(SessionCoordinator coordinator, AccessCodeService accessCode, RemoteSessionsHost sessions,
-        ISettingsStore settings, SavedPasswordStore passwords, TimeProvider time)
+        ISettingsStore settings, SavedPasswordStore passwords, TimeProvider time, LocalDeviceService device)
     {
         _coordinator = coordinator;
         _sessions = sessions;
@@ -42,6 +44,8 @@ public sealed partial class HomeViewModel : ObservableObject
         coordinator.ConnectionChanged += (_, _) => dispatcher.InvokeAsync(ShowConnection);
         // Com o serviço servindo, o ID mostrado passa a ser o dele.
         coordinator.Agent.StatusChanged += _ => dispatcher.InvokeAsync(() => OnPropertyChanged(nameof(MyId)));
+        // Uma identidade nova (conflito de ID) muda o ID mostrado.
+        device.IdentityChanged += (_, _) => dispatcher.InvokeAsync(() => OnPropertyChanged(nameof(MyId)));
         settings.Changed += (_, _) => dispatcher.InvokeAsync(() => OnPropertyChanged(nameof(RecentConnections)));
         ShowConnection();
     }
@@ -102,20 +106,17 @@ public sealed partial class HomeViewModel : ObservableObject
         }
 
         var target = parsed!.Value;
-        // Senha digitada vale mais que a guardada; sem nenhuma das duas, vai o código.
+        // Senha digitada vale mais que o código, e o código mais que a senha guardada; sem nenhum
+        // dos três, o pedido vai sem código e o usuário do outro computador aceita ou recusa.
         var typed = ReadUnattendedPassword?.Invoke();
-        var password = string.IsNullOrEmpty(typed) ? _passwords.Get(target) : typed;
-        if (password is null && string.IsNullOrWhiteSpace(TargetCode))
-        {
-            StatusMessage = "Informe o código de acesso que aparece no outro computador, ou a senha dele.";
-            return;
-        }
+        var code = string.IsNullOrWhiteSpace(TargetCode) ? null : TargetCode;
+        var password = !string.IsNullOrEmpty(typed) ? typed : code is null ? _passwords.Get(target) : null;
 
         StatusMessage = "Aguardando o outro computador…";
         // Toda tentativa entra nas recentes, dê certo ou não.
         await _settings.SaveAsync(_settings.Current.WithRecentConnection(target, _time.GetUtcNow())).ConfigureAwait(true);
 
-        var result = await _coordinator.RequestSessionAsync(target, Requested, TargetCode, cancellationToken, password)
+        var result = await _coordinator.RequestSessionAsync(target, Requested, code, cancellationToken, password)
             .ConfigureAwait(true);
         if (!result.Authorized || result.Session is not { } session)
         {
@@ -125,6 +126,7 @@ public sealed partial class HomeViewModel : ObservableObject
 
         StatusMessage = null;
         TargetCode = string.Empty;
+        await _settings.SaveAsync(_settings.Current.WithRecentConnection(target, _time.GetUtcNow(), session.PeerName)).ConfigureAwait(true);
         if (!string.IsNullOrEmpty(typed) && RememberPassword)
         {
             _passwords.Save(target, typed);
