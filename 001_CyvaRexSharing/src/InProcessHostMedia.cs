@@ -32,6 +32,7 @@ public sealed class InProcessHostMedia : IHostMedia
     private int _bitrateKbps;
     private Func<bool> _canEncode = () => true;
     private RemoteInputBlock _inputBlock;
+    private volatile bool _disposed;
 
     public InProcessHostMedia(SessionPermissionSet permissions, ILogger logger, bool allowTouch, bool followInputDesktop)
     {
@@ -67,6 +68,12 @@ public sealed class InProcessHostMedia : IHostMedia
     {
         lock (_gate)
         {
+            // Once the session has ended (Dispose), neither a start nor the fallback restarts capture.
+            if (_disposed)
+            {
+                return;
+            }
+
             var monitor = MonitorEnumerator.GetMonitors()[_monitorIndex];
             var encoders = H264EncoderCatalog.GetEncoders();
 
@@ -163,6 +170,11 @@ public sealed class InProcessHostMedia : IHostMedia
 
     public void Dispose()
     {
+        lock (_gate)
+        {
+            _disposed = true;
+        }
+
         _inputBlockTimer.Dispose();
         StopCapture();
     }
@@ -222,7 +234,7 @@ public sealed class InProcessHostMedia : IHostMedia
     private void CheckEncoder()
     {
         var error = _pipeline?.GetStatistics().Error;
-        if (error is null)
+        if (error is null || _disposed)
         {
             return;
         }

@@ -211,6 +211,12 @@ public abstract class PeerSession : IAsyncDisposable
             return;
         }
 
+        // The peer's own end (its user, or its timeout) is, on this side, the remote user's end.
+        if (reason is SessionEndReason.LocalUserEnded or SessionEndReason.Timeout)
+        {
+            reason = SessionEndReason.RemoteUserEnded;
+        }
+
         await StopAsync(reason).ConfigureAwait(false);
         await FinishAsync(reason).ConfigureAwait(false);
     }
@@ -346,10 +352,9 @@ public abstract class PeerSession : IAsyncDisposable
             if (frame.Type == PeerMessageType.End)
             {
                 // A payload shorter than four bytes carries no reason and counts as the peer
-                // simply closing. A peer-reported Timeout is mapped to RemoteUserEnded, so this side
-                // never records the other side's timeout as its own.
+                // simply closing. RemoteEndedAsync maps the peer's own end to RemoteUserEnded.
                 var reason = frame.Payload.Length >= 4 ? (SessionEndReason)PeerMessages.DecodeInt32(frame.Payload) : SessionEndReason.RemoteUserEnded;
-                _ = RemoteEndedAsync(reason == SessionEndReason.Timeout ? SessionEndReason.RemoteUserEnded : reason);
+                _ = RemoteEndedAsync(reason);
                 return;
             }
 
@@ -437,6 +442,13 @@ public abstract class PeerSession : IAsyncDisposable
                 {
                     Logger?.LogInformation("Sessão {SessionId}: tentativa de retomada falhou ({Reason})", SessionId, ex.GetType().Name);
                 }
+            }
+
+            // A rejoin with time left ends empty when signaling is offline: connect it again now
+            // rather than after its back-off, which can outlast the window.
+            if (rejoined is null && Stopwatch.GetTimestamp() < deadline)
+            {
+                _signaling.RefreshSignaling();
             }
 
             // The one-second pause between attempts keeps a rejoin that fails at once from

@@ -81,7 +81,7 @@ public sealed partial class SharingIndicatorViewModel : ObservableObject
                 "Conexão perdida",
                 $"tentando retomar com {PeerDisplay}…"),
 
-            SessionState.Closed or SessionState.Failed => (
+            SessionState.Closing or SessionState.Closed or SessionState.Failed => (
                 "Acesso encerrado",
                 $"{PeerDisplay}"),
 

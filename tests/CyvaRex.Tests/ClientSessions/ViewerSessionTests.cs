@@ -74,7 +74,7 @@ public sealed class ViewerSessionTests(StandInServerFixture fixture) : IAsyncLif
 
         await ending.EndAsync(SessionEndReason.LocalUserEnded);
 
-        await ended.Task.WaitAsync(Timeout);
+        Assert.Equal(SessionEndReason.RemoteUserEnded, await ended.Task.WaitAsync(Timeout));
         Assert.Equal(SessionState.Closed, other.State.State);
     }
 
