@@ -29,7 +29,7 @@ public sealed class HostSession : PeerSession
     private readonly SessionAuthorizedMessage _authorization;
     private readonly Func<SessionAuthorizedMessage, string, Task<UnattendedAuthResult>>? _verifyUnattended;
     private readonly TaskCompletionSource<string> _unattendedPassword = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private bool _unattendedAccepted;
+    private volatile bool _unattendedAccepted;
     private long _sentSequence;
     private long _ackedSequence;
     private int _monitorIndex = -1;
@@ -98,6 +98,9 @@ public sealed class HostSession : PeerSession
         StartCapture();
     }
 
+    /// <summary>No acesso não supervisionado, o viewer só age depois de a senha ser aceita.</summary>
+    protected override bool IsPeerAdmitted => !IsUnattended || _unattendedAccepted;
+
     protected override void OnDisconnected() => StopCapture();
 
     protected override void OnStopping()
@@ -108,6 +111,12 @@ public sealed class HostSession : PeerSession
 
     protected override void OnPeerFrame(PeerFrame frame)
     {
+        // Antes da senha aceita, só a própria senha e o que a ligação precisa (Ack e Ping).
+        if (!IsPeerAdmitted && frame.Type is not (PeerMessageType.UnattendedAuth or PeerMessageType.FrameAck or PeerMessageType.Ping))
+        {
+            return;
+        }
+
         switch (frame.Type)
         {
             case PeerMessageType.UnattendedAuth:

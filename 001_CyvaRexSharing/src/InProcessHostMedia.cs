@@ -86,7 +86,12 @@ public sealed class InProcessHostMedia : IHostMedia
             _usingHardware = encoder.IsHardware;
             EncoderName = encoder.Name;
 
-            _capture = new CaptureSession(monitor);
+            // Following the input desktop, the capture thread also moves to it (UAC, lock screen)
+            // before each duplication, where the duplication of another desktop is refused.
+            _capture = new CaptureSession(monitor)
+            {
+                BeforeDuplication = _followInputDesktop ? () => InputDesktop.SwitchCurrentThread() : null,
+            };
             _pipeline = new H264EncodePipeline(_capture.FrameBuffer, encoder, 30, _bitrateKbps)
             {
                 CanEncode = _canEncode,

@@ -67,7 +67,7 @@ public abstract class PeerSession : IAsyncDisposable
         MaxFileBytes = maxFileBytes;
         Files = new FileTransferManager(
             (type, payload) => SendFrameAsync(type, payload),
-            () => State.State == SessionState.Connected && !IsEnding && Permissions.IsGranted(SessionPermissions.FileTransfer),
+            () => State.State == SessionState.Connected && !IsEnding && IsPeerAdmitted && Permissions.IsGranted(SessionPermissions.FileTransfer),
             () => maxFileBytes,
             logger);
         Files.ProgressChanged += OnTransferProgress;
@@ -112,6 +112,9 @@ public abstract class PeerSession : IAsyncDisposable
     protected AuditRecorder Audit => _audit;
     protected PeerLink? Link => _link;
     protected bool IsEnding => Volatile.Read(ref _ending) != 0;
+
+    /// <summary>Whether the peer may act on this side yet; files are refused until it may.</summary>
+    protected virtual bool IsPeerAdmitted => true;
 
     public async Task StartAsync()
     {

@@ -54,6 +54,9 @@ public sealed class CaptureSession : IDisposable
 
     public CaptureSessionState State => _state;
 
+    /// <summary>Chamado na thread de captura antes de criar (ou recriar) a duplicação, por exemplo para trocar de desktop.</summary>
+    public Action? BeforeDuplication { get; init; }
+
     public string StatusMessage => _statusMessage;
 
     /// <summary>Disparado quando o estado muda (em thread de captura — marshale para UI).</summary>
@@ -154,6 +157,7 @@ public sealed class CaptureSession : IDisposable
                 {
                     try
                     {
+                        BeforeDuplication?.Invoke();
                         capturer = new DesktopDuplicationCapturer(Monitor.DeviceName);
                         capturer.Initialize();
                         FrameBuffer.Resize(capturer.Width, capturer.Height);

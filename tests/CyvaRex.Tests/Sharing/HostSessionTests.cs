@@ -82,6 +82,28 @@ public class HostSessionTests(StandInServerFixture fixture)
         }
     }
 
+    [Fact]
+    public async Task Before_the_unattended_password_a_file_offer_is_refused_and_nothing_reaches_the_media()
+    {
+        await using var s = await StartAsync(SessionPermissionRules.StandardSupport | SessionPermissions.FileTransfer, unattended: true);
+        var offers = 0;
+        s.Host.Files.OfferReceived += _ => Interlocked.Increment(ref offers);
+        while (s.Host.State.State != SessionState.Connected)
+            await Task.Delay(10).WaitAsync(Timeout);
+        var id = Guid.NewGuid();
+
+        await s.Viewer.SendAsync(PeerMessageType.FileOffer, PeerMessages.EncodeFileOffer(new FileOfferMessage(id, "a.txt", 3, new string('0', 64))));
+        await s.Viewer.SendAsync(PeerMessageType.MouseInput,
+            PeerMessages.EncodeMouse(new MouseInputMessage(MouseAction.Move, 5, 5, MouseButton.None, 0)));
+        await s.Viewer.SendAsync(PeerMessageType.ReleaseAllInput, ReadOnlyMemory<byte>.Empty);
+
+        Assert.Equal(id, PeerMessages.DecodeFileStatus((await s.NextAsync(PeerMessageType.FileReject)).Payload).TransferId);
+        await s.RoundTripAsync();
+        Assert.Equal(0, offers);
+        Assert.Equal(0, s.Media.Applied);
+        Assert.False(s.Media.Released.Task.IsCompleted);
+    }
+
     private async Task<Harness> StartAsync(SessionPermissions granted, bool unattended = false)
     {
         var hostIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);

@@ -46,6 +46,8 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
     private readonly ConcurrentDictionary<string, HostSession> _sessions = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, TaskCompletionSource<SessionAuthorizedMessage>> _awaitingRejoin = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, IncomingSessionMessage> _pendingRequests = new(StringComparer.Ordinal);
+    /// <summary>The announcement of each running host session, re-delivered to an app that connects later.</summary>
+    private readonly ConcurrentDictionary<string, SharedSessionStarted> _announced = new(StringComparer.Ordinal);
     /// <summary>
     /// Continuations run asynchronously so that TrySetResult in OfferIdentity does not run the rest
     /// of LoadIdentityAsync, including signaling startup, on the caller's thread.
@@ -113,6 +115,14 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
             settings.AllowElevatedControl, settings.UnattendedEnabled, !string.IsNullOrEmpty(settings.UnattendedPasswordHash), settings.UnattendedTechnicians,
             DiagnosticsService.AppVersion);
     }
+
+    /// <summary>
+    /// O que um ÁgilDesk que se liga agora não viu: as sessões no ar e, a quem está no console, os
+    /// pedidos sem código ainda sem resposta.
+    /// </summary>
+    public IEnumerable<AgentClientMessage> Redelivery(bool console) =>
+        _announced.Where(s => _sessions.ContainsKey(s.Key)).Select(s => (AgentClientMessage)s.Value)
+            .Concat(console ? _pendingRequests.Values.Select(Shared) : []);
 
     /// <summary>O cliente trouxe uma identidade preexistente: o serviço a adota em vez de criar a sua.</summary>
     public AgentResult OfferIdentity(OfferIdentity offer)
@@ -379,7 +389,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
         _ = SendQuietlyAsync(message);
     }
 
-    private void OnMessage(SignalingMessage message)
+    internal void OnMessage(SignalingMessage message)
     {
         switch (message)
         {
@@ -416,7 +426,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
         // The request is stored before the prompt goes out, so an answer from the console user
         // always finds the entry.
         _pendingRequests[m.SessionId] = m;
-        var delivered = SendToConsoleUser?.Invoke(new SharedIncomingRequest(m.SessionId, m.FromDeviceId, m.FromFriendlyName, m.FromFingerprint, m.Permissions, m.ExpiresAt)) ?? 0;
+        var delivered = SendToConsoleUser?.Invoke(Shared(m)) ?? 0;
         if (delivered > 0)
         {
             _logger.LogInformation("Pedido sem código de {From} repassado ao usuário do console", m.FromDeviceId);
@@ -431,6 +441,9 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
             _ = SendQuietlyAsync(new RespondSessionMessage(m.SessionId, false, 0));
         }
     }
+
+    private static SharedIncomingRequest Shared(IncomingSessionMessage m) =>
+        new(m.SessionId, m.FromDeviceId, m.FromFriendlyName, m.FromFingerprint, m.Permissions, m.ExpiresAt);
 
     private async Task StartHostSessionAsync(SessionAuthorizedMessage authorization)
     {
@@ -451,6 +464,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
         session.Ended += (_, reason) =>
         {
             _sessions.TryRemove(authorization.SessionId, out var _);
+            _announced.TryRemove(authorization.SessionId, out var _);
             Broadcast?.Invoke(new SharedSessionEnded(authorization.SessionId, reason.ToString()));
         };
         session.PresenterPointerChanged += (_, pointer) => Broadcast?.Invoke(new PresenterPointer(authorization.SessionId, pointer.Item1, pointer.Item2, pointer.Item3));
@@ -474,8 +488,10 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
         await _audit!.RecordAsync(AuditEventType.SessionAuthorized, authorization.PeerDeviceId, authorization.SessionId,
             new Dictionary<string, string> { ["by"] = "agent", ["technician"] = authorization.TechnicianName ?? "?", ["elevated"] = elevated ? "true" : "false" })
             .ConfigureAwait(false);
-        Broadcast?.Invoke(new SharedSessionStarted(authorization.SessionId, authorization.PeerDeviceId, authorization.TechnicianName, authorization.GrantedPermissions,
-            authorization.Unattended, elevated));
+        var started = new SharedSessionStarted(authorization.SessionId, authorization.PeerDeviceId, authorization.TechnicianName, authorization.GrantedPermissions,
+            authorization.Unattended, elevated);
+        _announced[authorization.SessionId] = started;
+        Broadcast?.Invoke(started);
         await session.StartAsync().ConfigureAwait(false);
     }
 

@@ -64,13 +64,14 @@ public sealed class UserPipeServer : BackgroundService
                 continue;
             }
 
-            _ = ServeAsync(new FramedPipe(server, AgentClientProtocol.MaxMessageBytes), ClientSession(server),
-                () => IsAdministrator(server), stoppingToken);
+            var session = ClientSession(server);
+            _ = ServeAsync(new FramedPipe(server, AgentClientProtocol.MaxMessageBytes), session,
+                session is not null && session == SessionProcess.ActiveConsoleSession(), () => IsAdministrator(server), stoppingToken);
         }
     }
 
     /// <summary>Atende um ÁgilDesk ligado até ele fechar o pipe.</summary>
-    internal async Task ServeAsync(FramedPipe pipe, int? sessionId, Func<bool> isAdministrator, CancellationToken cancellationToken)
+    internal async Task ServeAsync(FramedPipe pipe, int? sessionId, bool atConsole, Func<bool> isAdministrator, CancellationToken cancellationToken)
     {
         var client = new Client(pipe, sessionId, isAdministrator);
         _clients[client] = 0;
@@ -78,6 +79,11 @@ public sealed class UserPipeServer : BackgroundService
         {
             // O app nunca pede o estado: ele chega ao conectar.
             await SendAsync(client, _coordinator.Status()).ConfigureAwait(false);
+            // Um app que (re)conecta revê as sessões no ar e, no console, os pedidos pendentes.
+            foreach (var message in _coordinator.Redelivery(atConsole))
+            {
+                await SendAsync(client, message).ConfigureAwait(false);
+            }
             while (await pipe.ReceiveAsync(cancellationToken).ConfigureAwait(false) is { } frame)
             {
                 // publish-code não tem resposta: o app toma qualquer "result" pela do pedido pendente.
