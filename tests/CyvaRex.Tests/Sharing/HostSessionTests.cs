@@ -88,8 +88,9 @@ public class HostSessionTests(StandInServerFixture fixture)
         await using var s = await StartAsync(SessionPermissionRules.StandardSupport | SessionPermissions.FileTransfer, unattended: true);
         var offers = 0;
         s.Host.Files.OfferReceived += _ => Interlocked.Increment(ref offers);
+        using var connecting = new CancellationTokenSource(Timeout);
         while (s.Host.State.State != SessionState.Connected)
-            await Task.Delay(10).WaitAsync(Timeout);
+            await Task.Delay(10, connecting.Token);
         var id = Guid.NewGuid();
 
         await s.Viewer.SendAsync(PeerMessageType.FileOffer, PeerMessages.EncodeFileOffer(new FileOfferMessage(id, "a.txt", 3, new string('0', 64))));
