@@ -507,8 +507,11 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
     public Task NotifyEndedAsync(string sessionId, SessionEndReason reason) =>
         SendQuietlyAsync(new EndSessionMessage(sessionId, reason));
 
-    /// <summary>Pede ao cliente de sinalizacao uma nova conexao. No-op sem cliente.</summary>
-    public void RefreshSignaling() => _signaling?.Reconnect();
+    /// <summary>Encurta a espera do cliente de sinalizacao entre tentativas. No-op sem cliente ou fora dessa espera.</summary>
+    public void RefreshSignaling()
+    {
+        if (_signaling is { State: SignalingState.Disconnected } signaling) signaling.Reconnect();
+    }
 
     public async ValueTask DisposeAsync()
     {

@@ -220,8 +220,11 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
         return new AgentResult(true);
     }
 
-    /// <summary>Reconecta ao sinalizador.</summary>
-    public void RefreshSignaling() => _signaling?.Reconnect();
+    /// <summary>Reconecta ao sinalizador já, se ele espera entre tentativas; não interrompe uma conexão em curso.</summary>
+    public void RefreshSignaling()
+    {
+        if (_signaling is { State: SignalingState.Disconnected } signaling) signaling.Reconnect();
+    }
 
     /// <summary>Avisa o servidor que a sessão foi encerrada.</summary>
     public Task NotifyEndedAsync(string sessionId, SessionEndReason reason)
