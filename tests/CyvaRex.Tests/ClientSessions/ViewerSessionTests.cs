@@ -31,7 +31,9 @@ public sealed class ViewerSessionTests(StandInServerFixture fixture) : IAsyncLif
     public async Task DisposeAsync()
     {
         foreach (var owned in Enumerable.Reverse(_owned)) await owned.DisposeAsync();
-        Directory.Delete(_folder, recursive: true);
+        // The file-transfer audit record is written without being awaited and can land during the delete.
+        try { Directory.Delete(_folder, recursive: true); }
+        catch (IOException) { await Task.Delay(200); Directory.Delete(_folder, recursive: true); }
     }
 
     [Fact]
