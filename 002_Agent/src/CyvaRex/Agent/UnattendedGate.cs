@@ -57,6 +57,10 @@ public sealed class UnattendedGate(AgentSettingsStore settings, TimeProvider tim
 
         lock (_gate)
         {
+            // A lockout set by another request while this hash was being checked holds here too.
+            if (time.GetUtcNow() < _lockedUntil)
+                return UnattendedDecision.LockedOut;
+
             if (accepted)
             {
                 // Any correct password clears the count, so failures only add up when they come in
