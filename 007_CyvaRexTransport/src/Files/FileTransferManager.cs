@@ -333,7 +333,8 @@ public sealed class FileTransferManager : IAsyncDisposable
     private void OnChunk(byte[] payload)
     {
         var (id, offset, data) = PeerMessages.DecodeFileChunk(payload);
-        if (!_incoming.TryGetValue(id, out var incoming) || incoming.Stream is null) return;
+        // The stream is read once: a cancel on another thread may clear it while this chunk is written.
+        if (!_incoming.TryGetValue(id, out var incoming) || incoming.Stream is not { } stream) return;
         string? error = null;
         if (!_isAllowed()) error = "Permissão revogada.";
         else if (offset != incoming.Received) error = "Bloco fora de ordem.";
@@ -341,10 +342,10 @@ public sealed class FileTransferManager : IAsyncDisposable
         if (error is not null) { FailIncomingAsync(incoming, error); return; }
         try
         {
-            incoming.Stream.Write(data.Span);
+            stream.Write(data.Span);
             incoming.Hash.AppendData(data.Span);
         }
-        catch (IOException ex) { FailIncomingAsync(incoming, "Erro ao gravar: " + ex.Message); return; }
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException) { FailIncomingAsync(incoming, "Erro ao gravar: " + ex.Message); return; }
         incoming.Received += data.Length;
         // Acknowledges about every 1 MiB and always on the last byte, so the sender never waits on
         // a final partial window.
@@ -366,12 +367,17 @@ public sealed class FileTransferManager : IAsyncDisposable
         }
         Report(incoming, TransferState.Verifying, "Conferindo a integridade…");
         // The stream is closed before the move; a file that is still open could not be renamed.
-        await incoming.Stream.FlushAsync().ConfigureAwait(false);
-        await incoming.Stream.DisposeAsync().ConfigureAwait(false);
+        try
+        {
+            await incoming.Stream.FlushAsync().ConfigureAwait(false);
+            await incoming.Stream.DisposeAsync().ConfigureAwait(false);
+        }
+        catch (IOException ex) { await FailIncomingAsync(incoming, "Erro ao gravar: " + ex.Message).ConfigureAwait(false); return; }
         incoming.Stream = null;
         // Both hex strings are upper case (ToHexString output and ToUpperInvariant), so an offer
         // with a lower-case hash still matches.
         var actual = Convert.ToHexString(incoming.Hash.GetHashAndReset());
+        incoming.Hash.Dispose();
         // Comparação em tempo constante.
         if (!CryptographicOperations.FixedTimeEquals(
                 System.Text.Encoding.ASCII.GetBytes(actual),

@@ -83,6 +83,29 @@ public sealed class FileTransferTests(StandInServerFixture fixture) : IAsyncLife
         Assert.Empty(receiver.ActiveTransfers);
     }
 
+    [Fact]
+    public void A_receive_cancelled_while_a_chunk_is_written_ends_without_an_error()
+    {
+        var id = Guid.NewGuid();
+        var cancelOnNextCheck = false;
+        FileTransferManager receiver = null!;
+        // A conferência da permissão, logo antes da gravação do bloco, é onde o cancelamento entra.
+        receiver = new FileTransferManager((_, _) => Task.CompletedTask, () =>
+        {
+            if (cancelOnNextCheck) { cancelOnNextCheck = false; receiver.CancelAsync(id).GetAwaiter().GetResult(); }
+            return true;
+        }, () => long.MaxValue, NullLogger.Instance);
+        receiver.OfferReceived += offer => _ = offer.AcceptAsync(Path.Combine(_folder, "recebido.bin"));
+        receiver.Handle(new PeerFrame(PeerMessageType.FileOffer,
+            PeerMessages.EncodeFileOffer(new FileOfferMessage(id, "recebido.bin", 3, new string('0', 64)))));
+
+        cancelOnNextCheck = true;
+        receiver.Handle(new PeerFrame(PeerMessageType.FileChunk, PeerMessages.EncodeFileChunk(id, 0, [1, 2, 3])));
+
+        Assert.Empty(receiver.ActiveTransfers);
+        Assert.Empty(Directory.GetFiles(_folder));
+    }
+
     [Theory]
     [InlineData("..\\..\\Windows\\win.ini", ".._.._Windows_win.ini")]
     [InlineData("relatório: final?.pdf", "relatório_ final_.pdf")]
