@@ -390,9 +390,9 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
 
             // Waits until the server's ExpiresAt plus 10 s of grace, so a consent that arrives
             // right at expiry is still received. For example, ExpiresAt 60 s from now gives a 70 s
-            // wait.
+            // wait. A local clock already past ExpiresAt leaves just the grace.
             var authorized = await awaitTcs.Task
-                .WaitAsync(pending.ExpiresAt - DateTimeOffset.UtcNow + TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false);
+                .WaitAsync(TimeSpan.FromTicks(Math.Max(0, (pending.ExpiresAt - DateTimeOffset.UtcNow).Ticks)) + TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false);
 
             if (authorized is null)
             {

@@ -176,7 +176,15 @@ public sealed partial class SettingsViewModel : ObservableObject, INavigationAwa
         var updated = BuildSettings();
         var changed = ChangedKeys(previous, updated);
         // Continuations stay on the UI thread because the steps below set bound properties.
-        await _settings.SaveAsync(updated).ConfigureAwait(true);
+        try
+        {
+            await _settings.SaveAsync(updated).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ShowStatus("Não foi possível gravar as configurações: " + ex.Message, true);
+            return;
+        }
         // Only option names are joined, for example "FriendlyName,StartWithWindows". An unchanged
         // save writes no audit entry.
         if (changed.Count > 0)
