@@ -289,6 +289,15 @@ public abstract class PeerSession : IAsyncDisposable
             // second.
             _liveness ??= new Timer(_ => CheckLiveness(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
 
+            // A session that ended while this connection was being made may already have run
+            // FinishAsync, which found nothing to dispose; the new connection is released here.
+            if (IsEnding)
+            {
+                _liveness?.Dispose();
+                await DisposeConnectionAsync().ConfigureAwait(false);
+                return;
+            }
+
             await link.SendAsync(PeerMessageType.Hello, PeerMessages.EncodeHello(
                 new PeerHello(1, DiagnosticsService.AppVersion))).ConfigureAwait(false);
 
@@ -432,7 +441,8 @@ public abstract class PeerSession : IAsyncDisposable
                 {
                     await ConnectAsync(rejoined).ConfigureAwait(false);
                     // If the transition fails, the state machine has moved on, for example to
-                    // ending, and the new connection is left for FinishAsync to dispose.
+                    // ending, and the new connection is left for FinishAsync to dispose (or was
+                    // already released by ConnectAsync when the end came first).
                     if (State.TryTransitionTo(SessionState.Connected))
                     {
                         Logger?.LogInformation("Sessão {SessionId} retomada", SessionId);
@@ -444,6 +454,8 @@ public abstract class PeerSession : IAsyncDisposable
                 catch (Exception ex)
                 {
                     Logger?.LogInformation("Sessão {SessionId}: tentativa de retomada falhou ({Reason})", SessionId, ex.GetType().Name);
+                    // An attempt that failed after TLS (the hello) leaves its link and channel set.
+                    await DisposeConnectionAsync().ConfigureAwait(false);
                 }
             }
 

@@ -105,7 +105,17 @@ public class HostSessionTests(StandInServerFixture fixture)
         Assert.False(s.Media.Released.Task.IsCompleted);
     }
 
-    private async Task<Harness> StartAsync(SessionPermissions granted, bool unattended = false)
+    [Fact]
+    public async Task A_session_ended_while_connecting_closes_the_connection_made_after()
+    {
+        await using var s = await StartAsync(SessionPermissionRules.StandardSupport, endWhileConnecting: true);
+
+        using var waiting = new CancellationTokenSource(Timeout);
+        while (!s.Viewer.IsClosed)
+            await Task.Delay(10, waiting.Token);
+    }
+
+    private async Task<Harness> StartAsync(SessionPermissions granted, bool unattended = false, bool endWhileConnecting = false)
     {
         var hostIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
         var viewerIdentity = DeviceIdentity.CreateNew(DateTimeOffset.UtcNow);
@@ -117,6 +127,7 @@ public class HostSessionTests(StandInServerFixture fixture)
             new SessionStateMachine(), hostIdentity, audit, NullLogger<HostSession>.Instance, 1 << 20, _ => media,
             (_, password) => Task.FromResult(password == "certa" ? UnattendedAuthResult.Accepted : UnattendedAuthResult.WrongPassword));
         _ = host.StartAsync();
+        if (endWhileConnecting) await host.EndAsync(SessionEndReason.LocalUserEnded);
         var channel = await PeerLinkTests.OpenChannelAsync(toViewer, viewerIdentity);
         var viewer = new PeerLink(channel.Stream, null);
         var received = Channel.CreateUnbounded<PeerFrame>();
