@@ -476,11 +476,11 @@ public abstract class PeerSession : IAsyncDisposable
 
     private Task StopAsync(SessionEndReason reason)
     {
-        var sw = Stopwatch.GetTimestamp();
+        var stopping = Stopwatch.GetTimestamp();
         // Stop the component first so nothing acts on a closed link.
         try { OnStopping(); }
         catch (Exception ex) { Logger?.LogError(ex, "Sessão {SessionId}: falha ao parar componentes", SessionId); }
-        Logger?.LogInformation("Sessão {SessionId}: componentes parados em {Ms:0} ms ({Reason})", SessionId, Stopwatch.GetElapsedTime(sw).TotalMilliseconds, reason);
+        Logger?.LogInformation("Sessão {SessionId}: componentes parados em {Ms:0} ms ({Reason})", SessionId, Stopwatch.GetElapsedTime(stopping).TotalMilliseconds, reason);
 
         // The cancellation is not awaited, so a slow cancel cannot hold up the end notice or the
         // audit record.
@@ -495,7 +495,7 @@ public abstract class PeerSession : IAsyncDisposable
         _liveness = null;
         await DisposeConnectionAsync().ConfigureAwait(false);
 
-        // The state machine decides which terminal state applies. If it refuses Ended, the session
+        // The state machine decides which terminal state applies. If it refuses Closed, the session
         // is marked Failed instead.
         if (!State.TryTransitionTo(SessionState.Closed, reason))
         {

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Net.Sockets;
 using System.Text.Json;
 using CyvaRex.Capture;
 using CyvaRex.Capture.Encode;
