@@ -45,7 +45,7 @@ public sealed class HelperHost
         // outside the try below and leaves RunAsync.
         await client.ConnectAsync(10_000, cancellationToken).ConfigureAwait(false);
 
-        await using var pipe = new FramedPipe(client, 16 * 1024 * 1024);
+        await using var pipe = new FramedPipe(client, FramedPipe.DefaultMaxMessageBytes);
         _pipe = pipe;
         // Ready goes out before any message is read, so the service hears from the helper first.
         await SendAsync(HelperMessageType.Ready, HelperMessages.EncodeBool(true)).ConfigureAwait(false);
@@ -98,12 +98,12 @@ public sealed class HelperHost
                 break;
 
             case HelperMessageType.StartCapture:
-                var (monitor, fps) = HelperMessages.DecodeStart(payload);
+                var (monitor, bitrateKbps) = HelperMessages.DecodeStart(payload);
                 try
                 {
                     // A delegate rather than the current value lets Flow pause or resume
                     // encoding of a capture already running.
-                    RequireMedia().StartCapture(monitor, fps, () => _canEncode);
+                    RequireMedia().StartCapture(monitor, bitrateKbps, () => _canEncode);
                     SendStatus();
                 }
                 catch (Exception ex)

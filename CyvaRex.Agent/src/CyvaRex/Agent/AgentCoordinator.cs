@@ -282,8 +282,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
             _logger.LogError("SignalingUrl ausente, inválida ou sem TLS: o serviço não conectará ao servidor");
             return;
         }
-        var identity = await LoadIdentityAsync(stoppingToken).ConfigureAwait(false);
-        _identity = identity;
+        _identity = await LoadIdentityAsync(stoppingToken).ConfigureAwait(false);
         // The audit log is created only after the identity exists, because the recorder reads
         // _identity for the device id on every record.
         var log = new HashChainedAuditLog(_paths.AuditDirectory, _time);
@@ -470,7 +469,7 @@ public sealed partial class AgentCoordinator : BackgroundService, ISessionSignal
             _announced.TryRemove(authorization.SessionId, out var _);
             Broadcast?.Invoke(new SharedSessionEnded(authorization.SessionId, reason.ToString()));
         };
-        session.PresenterPointerChanged += (_, pointer) => Broadcast?.Invoke(new PresenterPointer(authorization.SessionId, pointer.Item1, pointer.Item2, pointer.Item3));
+        session.PresenterPointerChanged += (_, pointer) => Broadcast?.Invoke(new PresenterPointer(authorization.SessionId, pointer.X, pointer.Y, pointer.Visible));
         session.Files.OfferReceived += offer => _ = AcceptFileAsync(offer);
         try
         {
