@@ -1,7 +1,7 @@
 namespace CyvaRex.Infrastructure.Diagnostics;
 
 /// <summary>
-/// Sanitização do relatório de diagnóstico (NFR-008): substitui o caminho do
+/// Sanitização do relatório de diagnóstico: substitui o caminho do
 /// perfil do usuário, o nome do usuário e o nome da máquina antes do relatório
 /// ser exibido ou salvo.
 /// </summary>

@@ -3,7 +3,7 @@ using System.Text;
 namespace CyvaRex.Infrastructure.Diagnostics;
 
 /// <summary>
-/// Relatório legível de diagnóstico (FR-031, NFR-008), preservando o status de
+/// Relatório legível de diagnóstico, preservando o status de
 /// cada item. O texto passa pelo <see cref="ReportSanitizer"/>, que substitui o
 /// caminho do perfil, o nome do usuário e o nome da máquina.
 /// </summary>

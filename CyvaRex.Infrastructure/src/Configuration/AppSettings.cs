@@ -29,7 +29,7 @@ public sealed record AppSettings
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
     public string? FriendlyName { get; init; }
     public bool AccessCodeEnabled { get; init; } = true;
-    public int AccessCodeLifetimeMinutes { get; init; } = MaxRecentConnections;
+    public int AccessCodeLifetimeMinutes { get; init; } = 10;
     public bool ClipboardSyncByDefault { get; init; } = false;
 
     // Limites e retenção amplos por padrão, configuráveis nas Configurações.
