@@ -82,15 +82,7 @@ public sealed class SessionPermissionSet
     public void RevokeAll()
     {
         // Every known flag is passed, so Granted ends at None.
-        Revoke(
-            SessionPermissions.ViewScreen |
-            SessionPermissions.ControlInput |
-            SessionPermissions.FileTransfer |
-            SessionPermissions.Clipboard |
-            SessionPermissions.Restart |
-            SessionPermissions.AdministrativeActions |
-            SessionPermissions.LockComputer |
-            SessionPermissions.RequestElevation);
+        Revoke(SessionPermissionRules.All);
     }
 
     public event EventHandler<SessionPermissions>? Revoked;

@@ -1,7 +1,7 @@
 namespace CyvaRex.Core.Protocol;
 
 /// <summary>
-/// Connection Centre flow (v0.11.5 §5.3.1.2): the requesting host asks the
+/// Connection Centre flow: the requesting host asks the
 /// signaling server to set up a session with a target device. The server
 /// validates fingerprint match, Pending-assistance state, and (if any) the
 /// 6-digit access code; checks the target side's master + session permissions;
@@ -15,9 +15,9 @@ public sealed record RequestSessionMessage(
     string TargetDeviceId,
     /// <summary>Requested permissions bitfield from the requesting (host) side. The UI pre-fills from cached caller grants; the user can tick more.</summary>
     int Permissions,
-    /// <summary>6-digit access code (v0.12.1 §5.3.1.1). Nullable on the wire for backwards compatibility with pre-v0.12.1 callers; when <see cref="Unattended"/> is <c>false</c> the server requires it to match the target's displayed code (case-sensitive). When <c>null</c>, the session falls back to v0.11.5 consent-dialog behaviour (policy-dependent reject).</summary>
+    /// <summary>6-digit access code. Nullable on the wire for backwards compatibility with older callers; when <see cref="Unattended"/> is <c>false</c> the server requires it to match the target's displayed code (case-sensitive). When <c>null</c>, the session falls back to the consent-dialog behaviour (policy-dependent reject).</summary>
     string? AccessCode = null,
-    /// <summary>v0.12.1 Phase 2b — when <c>true</c> the server skips the runtime consent dialog on the target and immediately issues SessionAuthorized (assuming the target's authenticated TargetDeviceId is on its admin-configured allowlist for the requesting tech). First connections to a target are always attended regardless of this flag — the AdminConsole enforces that when adding entries. Serialised as a JSON boolean.</summary>
+    /// <summary>When <c>true</c> the server skips the runtime consent dialog on the target and immediately issues SessionAuthorized (assuming the target's authenticated TargetDeviceId is on its admin-configured allowlist for the requesting tech). First connections to a target are always attended regardless of this flag — the AdminConsole enforces that when adding entries. Serialised as a JSON boolean.</summary>
     bool Unattended = false) : SignalingMessage;
 
 /// <summary>
@@ -25,7 +25,7 @@ public sealed record RequestSessionMessage(
 /// session id has been minted and a target-side consent dialog is now opening.
 /// The host's dialog uses this <c>SessionId</c> to listen for the follow-up
 /// <see cref="SessionAuthorizedMessage"/> or <see cref="SessionFailedMessage"/>.
-/// Unrelated to the v0.11.3 <c>SessionRequestedMessage</c> which carries the
+/// Unrelated to the <c>SessionRequestedMessage</c> which carries the
 /// support-session code → consent prompt on the host side.
 /// </summary>
 public sealed record SessionPendingMessage(
@@ -35,8 +35,8 @@ public sealed record SessionPendingMessage(
 
 /// <summary>
 /// Server → source tech when the session request was rejected before being
-/// forwarded to the target. <c>Reason</c> is one of the stable strings in
-/// spec §5.3.1.2 — the client maps it to a friendly UI message:
+/// forwarded to the target. <c>Reason</c> is one of the stable strings
+/// below — the client maps it to a friendly UI message:
 /// fingerprint_mismatch | target_offline | target_not_accepting |
 /// session_in_progress | target_denied_master | target_denied_session |
 /// code_invalid.
@@ -92,9 +92,9 @@ public sealed record SessionAuthorizedMessage(
     string PeerDeviceId,
     string PeerPublicKeySpki,
     int GrantedPermissions,
-    /// <summary>Relay base URL minted by the server-side container manager. Empty in v0.11.5-P2 if no relay is configured — peers fall back to STUN.</summary>
+    /// <summary>Relay base URL minted by the server-side container manager. Empty if no relay is configured — peers fall back to STUN.</summary>
     string RelayUrl,
-    /// <summary>Per-session relay JWT (v0.11.5 §5.4.2). Blank when the relay isn't using auth yet.</summary>
+    /// <summary>Per-session relay JWT. Blank when the relay isn't using auth yet.</summary>
     string RelayToken,
     /// <summary>Best-known display name for the peer device at server time. May be stale — peers update it from the WebRTC control channel once the session is live.</summary>
     string? PeerFriendlyName = null,
@@ -102,5 +102,5 @@ public sealed record SessionAuthorizedMessage(
     string? TechnicianName = null,
     /// <summary>Technician's full email — authoritative identity carried in the relay JWT and exposed via <c>Controller.Identity</c>.</summary>
     string? TechnicianEmail = null,
-    /// <summary>v0.12.1 Phase 2b — <c>true</c> when the admin-configured allowlist let the server skip the runtime consent dialog. Always <c>false</c> for the first connection to a target (first-seen is always attended). Serialised as a JSON boolean. Both peers receive this flag so the host UI can render the "Connected (unattended)" status variant, the tech-side renders "Connect (unattended)".</summary>
+    /// <summary><c>true</c> when the admin-configured allowlist let the server skip the runtime consent dialog. Always <c>false</c> for the first connection to a target (first-seen is always attended). Serialised as a JSON boolean. Both peers receive this flag so the host UI can render the "Connected (unattended)" status variant, the tech-side renders "Connect (unattended)".</summary>
     bool Unattended = false) : SignalingMessage;
