@@ -33,13 +33,13 @@ public sealed partial class PermissionChoice(
 }
 
 /// <summary>
-/// ViewModel da janela de solicitação de acesso recebida (Onda 9A). O fingerprint é a
+/// ViewModel da janela de solicitação de acesso recebida. O fingerprint é a
 /// identidade verificada pelo canal cifrado; o nome amigável é <b>não verificado</b> e
 /// exibido explicitamente como tal. O countdown segue a expiração aceita — não renegocia.
 /// </summary>
 public sealed partial class IncomingRequestViewModel : ObservableObject
 {
-    /// <summary>Subconjunto real do QSV0 em 9A — só o que a sessão honra.</summary>
+    /// <summary>Subconjunto real — só o que a sessão honra.</summary>
     private const SessionPermissions SupportedNow =
         SessionPermissions.ViewScreen
         | SessionPermissions.ControlInput
@@ -88,7 +88,7 @@ public sealed partial class IncomingRequestViewModel : ObservableObject
     /// <summary>Identidade verificada — o que o usuário compara fora de banda.</summary>
     public string Fingerprint { get; }
 
-    /// <summary>Nome amigável: não foi verificado contra o dispositivo pelo 9I/9J.</summary>
+    /// <summary>Nome amigável: não foi verificado contra o dispositivo.</summary>
     public string? UnverifiedName { get; }
 
     [ObservableProperty]
@@ -109,7 +109,7 @@ public sealed partial class IncomingRequestViewModel : ObservableObject
         if (granted == SessionPermissions.None
             || SessionPermissionRules.Validate(granted) is { Count: > 0 })
         {
-            return; // sem permissão válida: permitir é inválido (8A) — nada a enviar
+            return; // sem permissão válida: permitir é inválido — nada a enviar
         }
 
         await AnswerAsync(accept: true, granted).ConfigureAwait(true);

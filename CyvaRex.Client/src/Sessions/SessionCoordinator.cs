@@ -605,7 +605,7 @@ public sealed class SessionCoordinator : IAsyncDisposable, ISessionSignaling
         }
 
         // A host authorization with no prior incoming request still gets a state advanced to
-        // PendingAuthorization.
+        // AwaitingAuthorization.
         if (!_states.TryGetValue(m.SessionId, out var state))
         {
             state = new SessionStateMachine();

@@ -6,8 +6,7 @@ using CyvaRex.Capture.Diagnostics;
 namespace CyvaRex.Client.CaptureTest;
 
 /// <summary>
-/// Renderiza uma medição como Markdown, no mesmo formato das tabelas de
-/// <c>docs/08-sprint-4-progress.md</c>, para o resultado da bancada colar direto na
+/// Renderiza uma medição como tabelas Markdown, para o resultado da bancada colar direto na
 /// narrativa. Só monta texto, não interpreta: os números ficam como o campo mediu, com
 /// o resumo completo de cada métrica. O codificador, quando disponível, vem na
 /// mesma tabela por monitor, porque os números se referem ao mesmo beat.

@@ -17,7 +17,7 @@ namespace CyvaRex.Client.ViewModels;
 public sealed record DiagnosticGroup(string Category, IReadOnlyList<DiagnosticCheck> Checks);
 
 /// <summary>
-/// Tela de diagnóstico de rede/suporte (4.37): executa as verificações com feedback
+/// Tela de diagnóstico de rede/suporte: executa as verificações com feedback
 /// "nunca mudo", permite exportar o relatório (registrado em auditoria) e copiá-lo.
 /// </summary>
 public sealed partial class DiagnosticsViewModel : ObservableObject, INavigationAware

@@ -159,7 +159,7 @@ public partial class App : Application
 
         // This mode runs before the single-instance check, so it opens even while the full client
         // is running. It has no host or file logging.
-        if (e.Args.Contains("--configurar-servico", StringComparer.OrdinalIgnoreCase))
+        if (e.Args.Contains(Views.ServiceSettingsWindow.Argument, StringComparer.OrdinalIgnoreCase))
         {
             // Modo de configuração do serviço: abre apenas a janela de opções,
             // sem a interface completa.
@@ -178,7 +178,7 @@ public partial class App : Application
         if (!created)
         {
             // Já existe uma instância rodando: traz a janela dela e encerra esta.
-            if (!e.Args.Contains("--background", StringComparer.OrdinalIgnoreCase)
+            if (!e.Args.Contains(StartupRegistration.BackgroundArgument, StringComparer.OrdinalIgnoreCase)
                 && System.Threading.EventWaitHandle.TryOpenExisting(ShowWindowEventName, out var running))
             {
                 using (running)
@@ -462,7 +462,7 @@ public partial class App : Application
         var window = services.GetRequiredService<MainWindow>();
         Current.MainWindow = window;
 
-        if (args.Contains("--background", StringComparer.OrdinalIgnoreCase))
+        if (args.Contains(StartupRegistration.BackgroundArgument, StringComparer.OrdinalIgnoreCase))
         {
             logger.LogInformation("Iniciado em segundo plano (bandeja)");
         }

@@ -43,7 +43,7 @@ public sealed class AgentSessionView(SharedSessionStarted started, Func<string, 
 
     public string PeerDisplay =>
         DeviceId.TryParse(started.PeerDeviceId, out var id) && id is not null ? id.ToDisplayString() : started.PeerDeviceId;
-    // No modo agente não há arquivos nesta fase.
+    // No modo agente não há arquivos.
     public bool FilesAllowed => false;
     public SessionState CurrentState => _ended ? SessionState.Closed : SessionState.Connected;
     public bool IsUnattended => started.Unattended;

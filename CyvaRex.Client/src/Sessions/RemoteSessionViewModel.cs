@@ -21,7 +21,7 @@ using CyvaRex.Transport;
 namespace CyvaRex.Client.Sessions;
 
 /// <summary>
-/// Estado da janela da sessão remota no PC viewer (US-IN-026): quadro mais recente do host,
+/// Estado da janela da sessão remota no PC viewer: quadro mais recente do host,
 /// controle, atalhos, transferência de arquivos, qualidade, monitores, estatísticas e estado
 /// visível. A imagem remota é um <see cref="WriteableBitmap"/> reaproveitado enquanto o
 /// tamanho do quadro não muda.
@@ -29,7 +29,7 @@ namespace CyvaRex.Client.Sessions;
 public sealed partial class RemoteSessionViewModel : ObservableObject
 {
     /// <summary>
-    /// Modos de ponteiro oferecidos ao cliente (ADM-CORE-013); a ordem segue o enum
+    /// Modos de ponteiro oferecidos ao cliente; a ordem segue o enum
     /// <see cref="RemotePointerMode"/> para o binding do combobox.
     /// </summary>
     public IReadOnlyList<PointerOption> PointerOptions { get; } =
@@ -108,7 +108,7 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
     public string PeerDisplay => _session.PeerDisplay;
 
     /// <summary>
-    /// Nome do host vindo do HELLO/catálogo (US-IN-025), sem o código de identificação —
+    /// Nome do host vindo do HELLO/catálogo, sem o código de identificação —
     /// dado público: a janela da sessão exibe o nome e nunca o hash/senha.
     /// </summary>
     public string PeerName => _session.PeerName;
@@ -143,7 +143,7 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Modo de ponteiro selecionado (ADM-CORE-013). Alterar aplica o modo ao cursor remoto e
+    /// Modo de ponteiro selecionado. Alterar aplica o modo ao cursor remoto e
     /// salva a preferência.
     /// </summary>
     [ObservableProperty]
@@ -176,21 +176,21 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
 
     /// <summary>
     /// Sinaliza à janela da sessão que deve fechar após o encerramento ter sido confirmado
-    /// (US-IN-007, caminho do host encerrando).
+    /// (caminho do host encerrando).
     /// </summary>
     public event EventHandler? CloseRequested;
 
-    /// <summary>Texto exibido quando a sessão termina (encerrada pelo host; marco 2.3).</summary>
+    /// <summary>Texto exibido quando a sessão termina (encerrada pelo host).</summary>
     [ObservableProperty]
     private string? _endedMessage;
 
     /// <summary>
-    /// Atalhos de sistema oferecidos na toolbar (tabela formal do contrato v1).
+    /// Atalhos de sistema oferecidos na toolbar.
     /// </summary>
     public IReadOnlyList<RemoteShortcut> Shortcuts => RemoteShortcut.All;
 
     /// <summary>
-    /// A transferência de arquivos foi concedida nesta sessão (ADM-HA-003).
+    /// A transferência de arquivos foi concedida nesta sessão.
     /// </summary>
     public bool FilesAllowed => _session.Permissions.IsGranted(SessionPermissions.FileTransfer);
 
@@ -202,13 +202,13 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
 
     /// <summary>
     /// Projeção da negociação de controle na UI: autorizado (ligável) ou só visualização —
-    /// texto distinto quando a causa foi recusa da permissão (US-CX-008).
+    /// texto distinto quando a causa foi recusa da permissão.
     /// </summary>
     [ObservableProperty]
     private string _controlStatus = string.Empty;
 
     /// <summary>
-    /// Exibe o teclado virtual sobre a imagem remota (ADM-HA-002).
+    /// Exibe o teclado virtual sobre a imagem remota.
     /// </summary>
     [ObservableProperty]
     private bool _showVirtualKeyboard;
@@ -259,7 +259,7 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
         }
     }
 
-    /// <summary>Envia a atualização de posição do ponteiro do apresentador (ADM-CORE-010).</summary>
+    /// <summary>Envia a atualização de posição do ponteiro do apresentador.</summary>
     public void SendPresenterPointer(int x, int y, bool visible)
     {
         // Modos sem o ponteiro mandam "escondido": o host não o renderiza nos frames.
@@ -268,7 +268,7 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
 
     /// <summary>
     /// Solta todas as entradas pressionadas na sessão remota: perda de foco, minimizar a
-    /// janela da sessão ou ela não visível (ADM-HA-002).
+    /// janela da sessão ou ela não visível.
     /// </summary>
     public void ReleaseAllInput()
     {
@@ -293,7 +293,7 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
     /// <summary>True quando o host tem mais de um monitor (exibe o seletor).</summary>
     public bool HasMultipleMonitors => Monitors.Count > 1;
 
-    /// <summary>Opções de qualidade oferecidas ao usuário (ADM-HA-006, confirmada na US-IN-019).</summary>
+    /// <summary>Opções de qualidade oferecidas ao usuário.</summary>
     public IReadOnlyList<QualityOption> Qualities { get; } =
     [
         new("Baixa (1 Mbit/s)", 1000),
@@ -345,7 +345,7 @@ public sealed partial class RemoteSessionViewModel : ObservableObject
         _ = _session.SetQualityAsync(value.Kbps);
     }
 
-    /// <summary>Destrutivo: o usuário remoto vê a sessão encerrar (ADM-CORE-004).</summary>
+    /// <summary>Destrutivo: o usuário remoto vê a sessão encerrar.</summary>
     [RelayCommand]
     private Task EndAsync()
     {

@@ -6,7 +6,7 @@ namespace CyvaRex.Client.Sessions.Input;
 /// Atalho do menu da janela da sessão: uma ação do sistema pedida ao host ou uma sequência de
 /// teclas. As teclas vão como códigos de varredura (set 1), o que o host injeta.
 /// </summary>
-public sealed record RemoteShortcut(string Name, IReadOnlyList<(ushort VirtualKey, bool Extended)> Keys, RemoteSpecialAction? Special = null)
+public sealed record RemoteShortcut(string Name, IReadOnlyList<(ushort ScanCode, bool Extended)> Keys, RemoteSpecialAction? Special = null)
 {
     /// <summary>Falso quando o Windows não aceita o atalho vindo de outro programa.</summary>
     public bool IsAvailable { get; init; } = true;

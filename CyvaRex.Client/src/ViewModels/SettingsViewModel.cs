@@ -147,7 +147,7 @@ public sealed partial class SettingsViewModel : ObservableObject, INavigationAwa
         {
             // The "runas" verb works only with UseShellExecute. If the user declines the elevation
             // prompt, it surfaces as Win32Exception and ends here with no message.
-            Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--configurar-servico") { UseShellExecute = true, Verb = "runas" });
+            Process.Start(new ProcessStartInfo(Environment.ProcessPath!, Views.ServiceSettingsWindow.Argument) { UseShellExecute = true, Verb = "runas" });
         }
         catch (System.ComponentModel.Win32Exception)
         {

@@ -127,11 +127,11 @@ public sealed class AgentConnection : IAsyncDisposable
         {
             try
             {
-                var stream = new NamedPipeClientStream(".", "CyvaRex.Agent", PipeDirection.InOut, PipeOptions.Asynchronous);
+                var stream = new NamedPipeClientStream(".", AgentClientProtocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 // A 2 s connect timeout throws TimeoutException, which is caught and retried after
                 // the Retry delay.
                 await stream.ConnectAsync(2_000, _stop.Token).ConfigureAwait(false);
-                await using var pipe = new FramedPipe(stream, 65536);
+                await using var pipe = new FramedPipe(stream, AgentClientProtocol.MaxMessageBytes);
                 _pipe = pipe;
                 _logger.LogInformation("Ligado ao serviço ÁgilDesk");
 

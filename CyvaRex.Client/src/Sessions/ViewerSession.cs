@@ -180,9 +180,9 @@ public sealed class ViewerSession : PeerSession
             return;
         }
 
-        foreach (var (virtualKey, extended) in shortcut.Keys)
+        foreach (var (scanCode, extended) in shortcut.Keys)
         {
-            SendKey(new KeyInputMessage(virtualKey, extended, Down: true));
+            SendKey(new KeyInputMessage(scanCode, extended, Down: true));
         }
 
         // Keys are released in reverse order. For Ctrl+Shift+Esc that is Esc, then Shift, then
@@ -190,7 +190,7 @@ public sealed class ViewerSession : PeerSession
         for (var index = shortcut.Keys.Count - 1; index >= 0; index--)
         {
             SendKey(new KeyInputMessage(
-                shortcut.Keys[index].VirtualKey, shortcut.Keys[index].Extended, Down: false));
+                shortcut.Keys[index].ScanCode, shortcut.Keys[index].Extended, Down: false));
         }
     }
 

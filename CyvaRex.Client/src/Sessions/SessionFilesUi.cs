@@ -8,7 +8,7 @@ using CyvaRex.Transport.Files;
 namespace CyvaRex.Client.Sessions;
 
 /// <summary>
-/// Ligação entre a sessão e o <see cref="TransfersWindow"/> (Onda 5): oferta recebida
+/// Ligação entre a sessão e o <see cref="TransfersWindow"/>: oferta recebida
 /// abre a janela e aceita no ato para a pasta de recebidos; o fim da sessão fecha-a.
 /// </summary>
 public sealed class SessionFilesUi

@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging;
 namespace CyvaRex.Client.Sessions;
 
 /// <summary>
-/// Onda 9 — Provedor do fluxo de UI de uma <see cref="SessionCoordinator"/>: exibe a
+/// Provedor do fluxo de UI de uma <see cref="SessionCoordinator"/>: exibe a
 /// solicitação de acesso como janela (não mais MessageBox), o indicador persistente de
 /// compartilhamento (com o visor para o apresentado) e o ícone na bandeja; no agente
 /// delega as respostas e o encerramento ao CyvaRex-Servico via IPC.
@@ -110,7 +110,7 @@ public sealed class SessionUi
         });
         var indicator = new SharingIndicatorWindow(new SharingIndicatorViewModel(view, () =>
         {
-            // No modo agente não há arquivos nesta fase.
+            // No modo agente não há arquivos.
         }));
         indicator.Show();
         // Bandeja: identifica — e permite encerrar — o acesso mesmo com a janela
@@ -204,7 +204,7 @@ public sealed class SessionUi
             new HostSessionView(session),
             files.Show));
         indicator.Show();
-        // Onda 9D — Bandeja: sessão compartilhando fica acessível (e encerrável)
+        // Bandeja: sessão compartilhando fica acessível (e encerrável)
         // mesmo com a janela do aviso minimizada.
         var trayEntry = _tray.AddSession(session.PeerDisplay, files.Show, () => _ = session.EndAsync(SessionEndReason.LocalUserEnded));
         _logger.LogInformation(
