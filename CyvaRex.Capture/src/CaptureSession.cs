@@ -284,7 +284,7 @@ public sealed class CaptureSession : IDisposable
             _presentToCopied.Add(Qpc.ToMilliseconds(copiedAt - info.Timing.PresentQpc));
             _acquireToCopied.Add(Qpc.ToMilliseconds(copiedAt - info.Timing.AcquiredQpc));
             // 192,000 changed pixels on 1920×1080 (2,073,600 pixels) record as about 9.26%.
-            _changedArea.Add(fullArea > 0 ? (double)info.ChangedArea / fullArea * 100.0 : 0);
+            _changedArea.Add(fullArea > 0 ? info.ChangedArea / fullArea * 100.0 : 0);
             _rects.Add(info.DirtyRectCount + info.MoveRectCount);
         }
     }

@@ -37,12 +37,12 @@ public static class CursorCompositor
                         // The XOR mask sits below the AND mask, Height rows later, so the shape
                         // data holds twice Height rows of 1-bit pixels.
                         bool xor = (data[(sy + shape.Height) * shape.Pitch + (sx >> 3)] & bit) != 0;
-                        byte a = and ? (byte)0xFF : (byte)0, x2 = xor ? (byte)0xFF : (byte)0;
+                        byte andMask = and ? (byte)0xFF : (byte)0, xorMask = xor ? (byte)0xFF : (byte)0;
                         // AND then XOR: mask 1 and xor 0 keeps the frame, 0 and 0 gives black, 0
                         // and 1 gives white, 1 and 1 inverts.
-                        pixel[0] = (byte)((pixel[0] & a) ^ x2);
-                        pixel[1] = (byte)((pixel[1] & a) ^ x2);
-                        pixel[2] = (byte)((pixel[2] & a) ^ x2);
+                        pixel[0] = (byte)((pixel[0] & andMask) ^ xorMask);
+                        pixel[1] = (byte)((pixel[1] & andMask) ^ xorMask);
+                        pixel[2] = (byte)((pixel[2] & andMask) ^ xorMask);
                         // The output is always opaque whatever the shape type.
                         pixel[3] = 0xFF;
                         break;
