@@ -157,7 +157,7 @@ public sealed class FileTransferManager : IAsyncDisposable
             // The peer is told about the cancellation even when the cancellation came from the
             // peer itself; TrySendAsync ignores send errors.
             await TrySendAsync(PeerMessageType.FileCancel, PeerMessages.EncodeFileStatus(new FileStatusMessage(outgoing.Id, false, ex.Message))).ConfigureAwait(false);
-            return Report(outgoing, outgoing.RemoteCancelReason is null ? TransferState.Cancelled : TransferState.Cancelled, outgoing.RemoteCancelReason ?? "Cancelada.");
+            return Report(outgoing, TransferState.Cancelled, outgoing.RemoteCancelReason ?? "Cancelada.");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or TimeoutException)
         {
@@ -226,18 +226,18 @@ public sealed class FileTransferManager : IAsyncDisposable
             case PeerMessageType.FileAck:
             {
                 var (id, received) = PeerMessages.DecodeFileAck(frame.Payload);
-                if (_outgoing.TryGetValue(id, out var out1))
+                if (_outgoing.TryGetValue(id, out var outgoing))
                 {
                     // Acked is replaced, not added to: FileAck carries the total received so far.
-                    Interlocked.Exchange(ref out1.Acked, received);
-                    out1.AckSignal.Release();
+                    Interlocked.Exchange(ref outgoing.Acked, received);
+                    outgoing.AckSignal.Release();
                 }
                 return true;
             }
             case PeerMessageType.FileResult:
             {
                 var status = PeerMessages.DecodeFileStatus(frame.Payload);
-                if (_outgoing.TryGetValue(status.TransferId, out var out1)) out1.Result.TrySetResult(status);
+                if (_outgoing.TryGetValue(status.TransferId, out var outgoing)) outgoing.Result.TrySetResult(status);
                 return true;
             }
             case PeerMessageType.FileChunk:
