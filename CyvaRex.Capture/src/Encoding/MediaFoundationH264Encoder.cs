@@ -375,7 +375,7 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
             bool keyFrame = sample.GetUInt32(SampleCleanPoint, out uint cleanPoint).Success && cleanPoint != 0;
             // Output whose time was never submitted gets NaN rather than a made-up duration.
             double encodeMs = _submittedAt.Remove(sampleTime, out long submittedAt)
-                ? ToMilliseconds(Stopwatch.GetTimestamp() - submittedAt)
+                ? Diagnostics.Qpc.ToMilliseconds(Stopwatch.GetTimestamp() - submittedAt)
                 : double.NaN;
             return new EncodedFrame(bytes, sampleTime, keyFrame, encodeMs);
         }
@@ -387,8 +387,6 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
             callerSample?.Dispose();
         }
     }
-
-    private static double ToMilliseconds(long ticks) => ticks * 1000.0 / Stopwatch.Frequency;
 
     /// <summary>
     /// Libera o wrapper do sample devolvido pelo transform, quando não é o do chamador,
